@@ -6,7 +6,6 @@ using System.IO;
 using System.Security.Authentication;
 
 using RG.BioAcceso.Daemons;
-using RG.BioAcceso.Zk;
 using RG.BioAcceso.Devices;
 
 using System.Security.Cryptography;

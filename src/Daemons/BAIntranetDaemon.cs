@@ -8,7 +8,6 @@ using System.Threading;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Net;
-using RG.BioAcceso.Utils;
 using System.ServiceModel;
 using System.Reflection;
 using RG.BioAcceso.Monitoring;
@@ -168,7 +167,7 @@ namespace RG.BioAcceso.Daemons
 
             try
             {
-                string result = BioAccesoDAD.SendSimpleMessage("hello");
+                string result = SendSimpleMessage("hello");
                 if (result.Length > 0)
                 {
                     is_alive = true;
@@ -275,6 +274,9 @@ namespace RG.BioAcceso.Daemons
                 InitializeWebServices(running_config.SoapServerPort);
 
             stop_requested = false;
+
+            simple_msg_server_thread = new Thread(new ThreadStart(this.SimpleMessagingServerLoop));
+            simple_msg_server_thread.Start();
 
             scanningThread = new Thread(new ThreadStart(this.scanLoop));
             scanningThread.Start();
@@ -552,7 +554,7 @@ namespace RG.BioAcceso.Daemons
                 {
                     if (employee.AccessTimeTableID >= 0)
                     {
-                        foreach (AccessTimeTable access_table in new_config.AccessTimeTables)
+                        foreach (AccessControl.AccessTimeTable access_table in new_config.AccessTimeTables)
                         {
                             if (access_table.ID == employee.AccessTimeTableID)
                             {

@@ -89,7 +89,7 @@ namespace RG.BioAcceso.Devices.ANVIZ {
                     this.record_type = (int)record_type;
                     offset++;
                 } else
-                    this.record_type = (data[offset++] == 0)?(int)TARecord.RecordTypes.Checkin:(int)TARecord.RecordTypes.Checkout;
+                    this.record_type = (data[offset++] == 0)?(int)TARecord.RecordTypes.In:(int)TARecord.RecordTypes.Out;
 
                 // Work type is a 3-byte big-endian value, which brings the record to its 14 bytes.
                 work_types  = (uint)data[offset++] << 16;
@@ -286,7 +286,7 @@ namespace RG.BioAcceso.Devices.ANVIZ {
             get {
                 if (this.last_record_summary == null)
                     return -1;
-                return (int)this.last_record_summary.EnrolledFingerprints;
+                return (int)this.last_record_summary.EnrolledUsers;
             }
         }
         RecordSummary last_record_summary;
@@ -1061,6 +1061,11 @@ namespace RG.BioAcceso.Devices.ANVIZ {
                 this.accessGroups = new AccessGroup[14];
             
             AccessGroup cached = this.accessGroups[accessGroupID - 2];
+            AccessGroup accessGroup = new AccessGroup(accessGroupID, timeZone1, timeZone2, timeZone3, timeZone4);
+            if (cached != null && cached.Equals(accessGroup))
+                return;
+            Send(0x53, 11, 11, accessGroup.GetSerializedData());
+            this.accessGroups[accessGroupID - 2] = accessGroup;
         }
 
         #endregion

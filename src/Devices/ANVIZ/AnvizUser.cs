@@ -1,5 +1,4 @@
 using System;
-using RG.Sincronizables;
 using RG.BioAcceso.AccessControl;
 using System.Xml.Serialization;
 using RG.BioAcceso.Daemons;
@@ -404,7 +403,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
                 // Every change is sent to the device straight away, so assigning a value has a
                 // network cost.
                 if (device != null)
-                    device.UploadEmployeeInfo(this, 0x01, PersonalDataOptions.Structured);
+                    device.UploadEmployeeInfo(this, 0x01, 1);
             }
         }
 
@@ -428,7 +427,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
                     {
                         try
                         {
-                            device.UploadEmployeeInfo(this, 0x00, PersonalDataOptions.Structured);
+                            device.UploadEmployeeInfo(this, 0x00, 1);
                         }
                         catch (Exception ex)
                         {
@@ -453,7 +452,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
                     department = (byte)value;
 
                     if (device != null)
-                        device.UploadEmployeeInfo(this, 0x00, PersonalDataOptions.Structured);
+                        device.UploadEmployeeInfo(this, 0x00, 1);
                 }
             }
         }
@@ -470,7 +469,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
                     group = (byte)value;
 
                     if (device != null)
-                        device.UploadEmployeeInfo(this, 0x00, PersonalDataOptions.Structured);
+                        device.UploadEmployeeInfo(this, 0x00, 1);
                 }
             }
         }

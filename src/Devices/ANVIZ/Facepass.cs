@@ -133,6 +133,8 @@ namespace RG.BioAcceso.Devices.ANVIZ
             /// </summary>
             public bool FaceIsEnrolled { get { return face_is_enrolled; } }
 
+            public StatusTypes Status { get { return status; } }
+
             public PictureFormats PictureFormat { get { return picture_format; } }
 
             public uint PhotoFileSize
@@ -484,6 +486,44 @@ namespace RG.BioAcceso.Devices.ANVIZ
         public override void WriteFingerprint(uint userid, TADevice.Fingerprint fingerprint, uint slot)
         {
             throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Reads the user's status as the last GetAllUsers left it.
+        /// </summary>
+        public override bool AccessIsAllowedToUser(uint user_id)
+        {
+            return ((FacepassUser)enrolled_users[user_id]).Status != FacepassUser.StatusTypes.Disabled;
+        }
+
+        public override void AllowAccessToUser(uint user_id)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override void DenyAccessToUser(uint user_id)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override void DeleteUser(uint userid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override void Enroll(User new_user)
+        {
+            EnrollUser(new_user.ID, new_user.ShortName, null, FacepassUser.PictureFormats.None, null);
+        }
+
+        public override void UpdateUserData(User user_master_data)
+        {
+            EnrollUser(user_master_data.ID, user_master_data.ShortName, null, FacepassUser.PictureFormats.None, null);
+        }
+
+        public override string GetSerialNumber()
+        {
+            return terminal_serial_number.ToString();
         }
 
         // AUTHENTICATION STUFF

@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Starts the program with what it needs: MariaDB with the schema, the stand-in terminals from
+# stubs/, then the daemon in the foreground (stop it with Ctrl-C or "mono ... BAIntranetDaemon.exe stop").
+set -euo pipefail
+cd "$(dirname "$0")/.."
+bash scripts/setup.sh
+
+# the terminals of src/baintranet.settings
+mysql -uroot bioacceso -e "INSERT IGNORE INTO dispositivos (id, nombre) VALUES (1, 'Entrada')"
+terminals=stubs/Terminals/bin/Debug/net48/Terminals.exe
+mono $terminals anviz 127.0.0.2 stubs/anviz-sample.xml &
+trap 'kill $(jobs -p) 2>/dev/null' EXIT
+sleep 1
+
+export MONO_IOMAP=all
+mono src/bin/Debug/net48/BAIntranetDaemon.exe
