@@ -114,6 +114,14 @@ namespace RG.BioAcceso.Daemons
         /// </summary>
         private static string SERVICE_FOLDER;
 
+        /// <summary>
+        /// Archivo de configuracion del servicio, junto al ejecutable.
+        /// </summary>
+        private static string ConfigPath
+        {
+            get { return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "/baintranet.settings"; }
+        }
+
         public int MonitoringPort
         {
             set 
@@ -221,8 +229,7 @@ namespace RG.BioAcceso.Daemons
             {
                 try
                 {
-                    string config_path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "/baintranet.settings";
-                    running_config = BAIntranetSettings.LoadFrom(config_path);
+                    running_config = BAIntranetSettings.LoadFrom(ConfigPath);
 
                     if (running_config.MonitoringPort > 0)
                     {
@@ -877,7 +884,27 @@ namespace RG.BioAcceso.Daemons
 
         public int ReloadConfig()
         {
-            return 0;
+            // solo se recarga la configuracion que fue leida del archivo
+            if (!load_config_from_file)
+                return 1;
+
+            try
+            {
+                BAIntranetSettings config = BAIntranetSettings.LoadFrom(ConfigPath);
+                TADevice[] new_devices = new TADevice[config.Devices.Length];
+                for (int i = 0; i < config.Devices.Length; i++)
+                    new_devices[i] = config.Devices[i].CreateDevice();
+
+                running_config = config;
+                devices = new_devices;
+                this.Trace("Se ha recargado la configuracion del servicio", TraceLevel.Info);
+                return 0;
+            }
+            catch (Exception e)
+            {
+                this.Trace("Fallo la recarga del archivo de configuracion: " + e.Message, TraceLevel.Error);
+                return 2;
+            }
         }
 
         public int OpenDoor(int device_index)
@@ -885,12 +912,44 @@ namespace RG.BioAcceso.Daemons
             if (device_index >= this.running_config.Devices.Length)
                 return 1;
 
+            try
+            {
+                ((ANVIZ.AnvizAccessControlDevice)this.devices[device_index]).OpenDoor();
+                this.Trace(String.Format("Se abrio la puerta del dispositivo {0}", this.devices[device_index].Settings.Name), TraceLevel.Info);
+            }
+            catch (Exception e)
+            {
+                this.Trace(String.Format("Ocurrio un error al intentar abrir la puerta del dispositivo {0}: {1}", device_index, e.Message), TraceLevel.Error);
+                return 2;
+            }
+
             return 0;
         }
 
         public int UpdateEmployee(int device_id, int employee_id, string name_on_device)
         {
-            throw new Exception();
+            try
+            {
+                foreach (TADevice device in this.devices)
+                {
+                    ANVIZ.AnvizFPDevice anviz_device = (ANVIZ.AnvizFPDevice)device;
+                    if (anviz_device.Settings.ID == device_id && anviz_device.EnrolledUsers != null && anviz_device.EnrolledUsers.ContainsKey((uint)employee_id))
+                    {
+                        TADevice.User employee = new TADevice.User((uint)employee_id);
+                        employee.ShortName = name_on_device;
+                        employee.IsAdmin = anviz_device.EnrolledUsers[(uint)employee_id].IsAdmin;
+                        anviz_device.UpdateUserData(employee);
+                        return 0;
+                    }
+                }
+
+                return 1;
+            }
+            catch (Exception e)
+            {
+                this.Trace(String.Format("Ocurrio un error al intentar actualizar el empleado {0} del dispositivo {1}: {2}", employee_id, device_id, e.Message), TraceLevel.Error);
+                return 2;
+            }
         }
 
         public int TransferEmployees(int source_employee_id, int source_device_id, int target_device_id)
@@ -934,7 +993,7 @@ namespace RG.BioAcceso.Daemons
                 int users_transfered = 0;
                 foreach (TADevice.User employee in source_device.EnrolledUsers.Values)
                 {
-                    if (source_device_id < 0 || employee.ID == source_employee_id)
+                    if (source_employee_id < 0 || employee.ID == source_employee_id)
                     {
                         target_device.UploadEmployeeInfo(new ANVIZ.AnvizUser(employee, target_device), 65535u, 1);
                         
@@ -1064,6 +1123,14 @@ namespace RG.BioAcceso.Daemons
 
         public int AllowAccessToEmployee(int employee_id, int device_id)
         {
+            ANVIZ.AnvizFPDevice anviz_device;
+
+            foreach (TADevice device in this.devices)
+            {
+                anviz_device = (ANVIZ.AnvizFPDevice)device;
+                if (device_id < 0 || anviz_device.Settings.ID == device_id)
+                    anviz_device.AllowAccessToEmployee((uint)employee_id);
+            }
             return 0;
         }
 
@@ -1082,7 +1149,25 @@ namespace RG.BioAcceso.Daemons
 
         public int SetTimeZone(int deviceID, int timeZoneID, int mondaysFrom, int mondaysUntil, int tuesdaysFrom, int tuedaysUntil, int wednesdaysFrom, int wednesdaysUntil, int thursdaysFrom, int thursdaysUntil, int fridaysFrom, int fridaysUntil, int saturdaysFrom, int saturdaysUntil, int sundaysFrom, int sundaysUntil)
         {
-            return 0;
+            try
+            {
+                foreach (TADevice device in this.devices)
+                {
+                    ANVIZ.AnvizFPDevice anviz_device = (ANVIZ.AnvizFPDevice)device;
+                    if (anviz_device.Settings.ID == deviceID)
+                    {
+                        anviz_device.SetTimeZone((byte)timeZoneID, new ANVIZ.AnvizFPDevice.TimeZone(timeZoneID, mondaysFrom, mondaysUntil, tuesdaysFrom, tuedaysUntil, wednesdaysFrom, wednesdaysUntil, thursdaysFrom, thursdaysUntil, fridaysFrom, fridaysUntil, saturdaysFrom, saturdaysUntil, sundaysFrom, sundaysUntil));
+                        return 0;
+                    }
+                }
+
+                return 1;
+            }
+            catch (Exception e)
+            {
+                this.Trace(String.Format("Ocurrio un error al intentar configurar la zona horaria {0} del dispositivo {1}: {2}", timeZoneID, deviceID, e.Message), TraceLevel.Error);
+                return 2;
+            }
         }
 
         #endregion

@@ -30,34 +30,52 @@ namespace BioAcceso.Tests
         }
 
         /// <summary>
+        /// Runs on a thread of its own: a WCF call leaves a completed TransactionScope on the
+        /// calling thread under Mono, and MySqlConnection.Open fails on such a thread.
+        /// </summary>
+        private static object Db(Func<MySqlConnection, object> work)
+        {
+            object result = null;
+            Exception error = null;
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    using (MySqlConnection conn = new MySqlConnection(DB_CONNECTION))
+                    {
+                        conn.Open();
+                        result = work(conn);
+                    }
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            });
+            thread.Start();
+            thread.Join();
+            if (error != null)
+                throw error;
+            return result;
+        }
+
+        /// <summary>
         /// Loads the shipped schema and empties its tables.
         /// </summary>
         public static void ResetDatabase()
         {
-            using (MySqlConnection conn = new MySqlConnection(DB_CONNECTION))
-            {
-                conn.Open();
-                new MySqlScript(conn, File.ReadAllText(RepoPath("db/bioacceso.sql"))).Execute();
-                new MySqlCommand("DELETE FROM registros; DELETE FROM dispositivos; DELETE FROM empleados;", conn).ExecuteNonQuery();
-            }
+            Db(conn => new MySqlScript(conn, File.ReadAllText(RepoPath("db/bioacceso.sql"))).Execute());
+            Execute("DELETE FROM registros; DELETE FROM dispositivos; DELETE FROM empleados;");
         }
 
         public static object Query(string sql)
         {
-            using (MySqlConnection conn = new MySqlConnection(DB_CONNECTION))
-            {
-                conn.Open();
-                return new MySqlCommand(sql, conn).ExecuteScalar();
-            }
+            return Db(conn => new MySqlCommand(sql, conn).ExecuteScalar());
         }
 
         public static void Execute(string sql)
         {
-            using (MySqlConnection conn = new MySqlConnection(DB_CONNECTION))
-            {
-                conn.Open();
-                new MySqlCommand(sql, conn).ExecuteNonQuery();
-            }
+            Db(conn => new MySqlCommand(sql, conn).ExecuteNonQuery());
         }
 
         public static AnvizTerminal StartAnviz(string address)

@@ -926,7 +926,7 @@ namespace RG.BioAcceso.Devices.ANVIZ {
                 // Group is sent as a single byte. AllowAccessToUser sets it to 1 and
                 // DenyAccessToUser sets it to 0.
                 data[ptr++] = (byte)employee.Group;
-                data[ptr++] = 0x00;
+                data[ptr++] = (byte)employee.AttendanceMode;
                 data[ptr++] = 0x00;
                 data[ptr++] = 0x00; // CardType (low density)
                 data[ptr++] = 0x00; // door driver type (normal type)
