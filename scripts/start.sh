@@ -6,9 +6,10 @@ cd "$(dirname "$0")/.."
 bash scripts/setup.sh
 
 # the terminals of src/baintranet.settings
-mysql -uroot bioacceso -e "INSERT IGNORE INTO dispositivos (id, nombre) VALUES (1, 'Entrada')"
+mysql -uroot bioacceso -e "INSERT IGNORE INTO dispositivos (id, nombre) VALUES (1, 'Entrada'), (2, 'Recepcion')"
 terminals=stubs/Terminals/bin/Debug/net48/Terminals.exe
 mono $terminals anviz 127.0.0.2 stubs/anviz-sample.xml &
+mono $terminals facepass 127.0.0.3 stubs/facepass-sample.xml &
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 sleep 1
 

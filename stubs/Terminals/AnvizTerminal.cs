@@ -16,7 +16,7 @@ using RG.BioAcceso.Devices.ANVIZ;
 namespace BioAcceso.Stubs
 {
     [XmlRoot("AnvizTerminal")]
-    public class AnvizTerminal
+    public class AnvizTerminal : StandInServer
     {
         public const int TCP_PORT = 5010;
         public const int TEMPLATE_LENGTH = 338;
@@ -62,9 +62,6 @@ namespace BioAcceso.Stubs
         [XmlIgnore] public Dictionary<byte, byte[]> Groups = new Dictionary<byte, byte[]>();
         [XmlIgnore] public bool DoorOpen;
         [XmlIgnore] public int DoorOpenings;
-        [XmlIgnore] public TextWriter Output = Console.Out;
-
-        private TcpListener listener;
         private int record_cursor, user_cursor;
 
         public static AnvizTerminal Load(string seed_path)
@@ -78,109 +75,50 @@ namespace BioAcceso.Stubs
             return Users.Find(u => u.ID == id);
         }
 
-        public void Start(IPAddress address)
+        protected override int Port { get { return TCP_PORT; } }
+
+        protected override void Serve(NetworkStream stream)
         {
-            listener = new TcpListener(address, TCP_PORT);
-            listener.Start();
-            Output.WriteLine("ANVIZ {0} on {1}:{2}, {3} users, {4} records", TypeCode, address, TCP_PORT, Users.Count, Records.Count);
-            Thread accept = new Thread(() =>
+            byte[] frame = new byte[8 + 65535 + 2];
+            while (true)
             {
-                try
+                ReadFully(stream, frame, 0, 8);
+                if (frame[0] != 0xA5)
+                    continue;
+                int length = (frame[6] << 8) | frame[7];
+                ReadFully(stream, frame, 8, length + 2);
+                byte[] data = new byte[length];
+                Array.Copy(frame, 8, data, 0, length);
+
+                byte[] reply_data;
+                byte ack = 0x00;
+                ushort crc = AnvizCrcCalculator.GetCRC16(frame, 8 + length);
+                lock (this)
                 {
-                    while (true)
-                    {
-                        TcpClient client = listener.AcceptTcpClient();
-                        new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                    }
+                    if (crc != (frame[8 + length] | (frame[9 + length] << 8)))
+                        reply_data = null;
+                    else
+                        reply_data = Handle(frame[5], data);
                 }
-                catch (Exception) { }
-            });
-            accept.IsBackground = true;
-            accept.Start();
-        }
-
-        public void Stop()
-        {
-            listener.Stop();
-        }
-
-        private static int ReadFully(Stream stream, byte[] buffer, int offset, int count)
-        {
-            int read = 0;
-            while (read < count)
-            {
-                int n = stream.Read(buffer, offset + read, count - read);
-                if (n == 0)
-                    throw new EndOfStreamException();
-                read += n;
-            }
-            return read;
-        }
-
-        private void Serve(TcpClient client)
-        {
-            using (client)
-            {
-                NetworkStream stream = client.GetStream();
-                byte[] frame = new byte[8 + 65535 + 2];
-                try
+                if (reply_data == null)
                 {
-                    while (true)
-                    {
-                        ReadFully(stream, frame, 0, 8);
-                        if (frame[0] != 0xA5)
-                            continue;
-                        int length = (frame[6] << 8) | frame[7];
-                        ReadFully(stream, frame, 8, length + 2);
-                        byte[] data = new byte[length];
-                        Array.Copy(frame, 8, data, 0, length);
-
-                        byte[] reply_data;
-                        byte ack = 0x00;
-                        ushort crc = AnvizCrcCalculator.GetCRC16(frame, 8 + length);
-                        lock (this)
-                        {
-                            if (crc != (frame[8 + length] | (frame[9 + length] << 8)))
-                                reply_data = null;
-                            else
-                                reply_data = Handle(frame[5], data);
-                        }
-                        if (reply_data == null)
-                        {
-                            ack = 0x01;
-                            reply_data = new byte[0];
-                        }
-                        Output.WriteLine("ANVIZ 0x{0:X2} ({1} bytes) -> {2}", frame[5], length, ack == 0 ? "ok" : "NACK");
-
-                        byte[] reply = new byte[11 + reply_data.Length];
-                        Array.Copy(frame, 0, reply, 0, 5);
-                        reply[5] = (byte)(frame[5] | 0x80);
-                        reply[6] = ack;
-                        reply[7] = (byte)(reply_data.Length >> 8);
-                        reply[8] = (byte)reply_data.Length;
-                        Array.Copy(reply_data, 0, reply, 9, reply_data.Length);
-                        crc = AnvizCrcCalculator.GetCRC16(reply, 9 + reply_data.Length);
-                        reply[9 + reply_data.Length] = (byte)crc;
-                        reply[10 + reply_data.Length] = (byte)(crc >> 8);
-                        stream.Write(reply, 0, reply.Length);
-                    }
+                    ack = 0x01;
+                    reply_data = new byte[0];
                 }
-                catch (Exception) { }
+                Output.WriteLine("ANVIZ 0x{0:X2} ({1} bytes) -> {2}", frame[5], length, ack == 0 ? "ok" : "NACK");
+
+                byte[] reply = new byte[11 + reply_data.Length];
+                Array.Copy(frame, 0, reply, 0, 5);
+                reply[5] = (byte)(frame[5] | 0x80);
+                reply[6] = ack;
+                reply[7] = (byte)(reply_data.Length >> 8);
+                reply[8] = (byte)reply_data.Length;
+                Array.Copy(reply_data, 0, reply, 9, reply_data.Length);
+                crc = AnvizCrcCalculator.GetCRC16(reply, 9 + reply_data.Length);
+                reply[9 + reply_data.Length] = (byte)crc;
+                reply[10 + reply_data.Length] = (byte)(crc >> 8);
+                stream.Write(reply, 0, reply.Length);
             }
-        }
-
-        private static void Put(byte[] buffer, int offset, long value, int bytes)
-        {
-            for (int i = bytes - 1; i >= 0; i--, value >>= 8)
-                buffer[offset + i] = (byte)value;
-        }
-
-        private static uint Get(byte[] buffer, int offset, int bytes)
-        {
-            uint value = 0;
-            for (int i = 0; i < bytes; i++)
-                value = (value << 8) | buffer[offset + i];
-            return value;
         }
 
         private DateTime Now { get { return DateTime.Now + ClockOffset; } }

@@ -80,7 +80,16 @@ namespace BioAcceso.Tests
 
         public static AnvizTerminal StartAnviz(string address)
         {
-            AnvizTerminal terminal = AnvizTerminal.Load(RepoPath("stubs/anviz-sample.xml"));
+            return Start(AnvizTerminal.Load(RepoPath("stubs/anviz-sample.xml")), address);
+        }
+
+        public static FacepassTerminal StartFacepass(string address)
+        {
+            return Start(FacepassTerminal.Load(RepoPath("stubs/facepass-sample.xml")), address);
+        }
+
+        private static T Start<T>(T terminal, string address) where T : StandInServer
+        {
             terminal.Output = TextWriter.Null;
             terminal.Start(IPAddress.Parse(address));
             return terminal;

@@ -616,7 +616,11 @@ namespace RG.BioAcceso.Devices.ANVIZ
             network_stream = tcpClient.GetStream();
 
             network_stream.ReadTimeout = 10000;
-            // authentication
+            // authentication, with the credentials configured for this terminal
+            if (!string.IsNullOrEmpty(settings.Username))
+                Username = settings.Username;
+            if (!string.IsNullOrEmpty(settings.Password))
+                Password = settings.Password;
             GetAuthenticationChallenge();
             Authenticate();
         }
@@ -736,7 +740,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
 
         /// <summary>
         /// The first reply gives the user count. Each user then takes its own GET_NEXT_RECORD round
-        /// trip. The flag arguments are not used.
+        /// trip. The users are kept in enrolled_users. The flag arguments are not used.
         /// </summary>
         public override TADevice.User[] GetAllUsers(bool clear_cache, bool get_pictures_too, bool get_fingerprints_too, bool get_facial_features_too)
         {
@@ -749,6 +753,11 @@ namespace RG.BioAcceso.Devices.ANVIZ
                 SendData(Commands.GET_NEXT_RECORD, 0, true);
                 ul.Add(new FacepassUser(in_buffer, DATA_START_PTR));
             }
+
+            enrolled_users = new UserCollection();
+            foreach (FacepassUser user in ul)
+                enrolled_users.Add(user.ID, user);
+            last_user_backup = DateTime.Now;
             return ul.ToArray();
         }
 
