@@ -30,32 +30,34 @@ namespace BioAcceso.Tests
         }
 
         /// <summary>
-        /// Runs on a thread of its own: a WCF call leaves a completed TransactionScope on the
+        /// Runs work on a thread of its own: a WCF call leaves a completed TransactionScope on the
         /// calling thread under Mono, and MySqlConnection.Open fails on such a thread.
         /// </summary>
-        private static object Db(Func<MySqlConnection, object> work)
+        public static void RunOnOwnThread(Action work)
         {
-            object result = null;
             Exception error = null;
             Thread thread = new Thread(() =>
             {
-                try
-                {
-                    using (MySqlConnection conn = new MySqlConnection(DB_CONNECTION))
-                    {
-                        conn.Open();
-                        result = work(conn);
-                    }
-                }
-                catch (Exception e)
-                {
-                    error = e;
-                }
+                try { work(); }
+                catch (Exception e) { error = e; }
             });
             thread.Start();
             thread.Join();
             if (error != null)
                 throw error;
+        }
+
+        private static object Db(Func<MySqlConnection, object> work)
+        {
+            object result = null;
+            RunOnOwnThread(() =>
+            {
+                using (MySqlConnection conn = new MySqlConnection(DB_CONNECTION))
+                {
+                    conn.Open();
+                    result = work(conn);
+                }
+            });
             return result;
         }
 
