@@ -3,4 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/setup.sh
-dotnet test -nologo tests/BioAcceso.Tests
+log=$(mktemp)
+dotnet test -nologo tests/BioAcceso.Tests | tee "$log"
+# the closing line in the plain form: N passed, N failed
+sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+).*/\2 passed, \1 failed/p' "$log" | tail -n 1

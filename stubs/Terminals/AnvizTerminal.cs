@@ -66,8 +66,7 @@ namespace BioAcceso.Stubs
 
         public static AnvizTerminal Load(string seed_path)
         {
-            using (StreamReader reader = new StreamReader(seed_path))
-                return (AnvizTerminal)new XmlSerializer(typeof(AnvizTerminal)).Deserialize(reader);
+            return LoadSeed<AnvizTerminal>(seed_path);
         }
 
         public User FindUser(uint id)

@@ -47,8 +47,7 @@ namespace BioAcceso.Stubs
 
         public static FacepassTerminal Load(string seed_path)
         {
-            using (StreamReader reader = new StreamReader(seed_path))
-                return (FacepassTerminal)new XmlSerializer(typeof(FacepassTerminal)).Deserialize(reader);
+            return LoadSeed<FacepassTerminal>(seed_path);
         }
 
         public User FindUser(uint id)

@@ -17,6 +17,12 @@ namespace BioAcceso.Stubs
 
         protected abstract int Port { get; }
 
+        protected static T LoadSeed<T>(string seed_path)
+        {
+            using (StreamReader reader = new StreamReader(seed_path))
+                return (T)new XmlSerializer(typeof(T)).Deserialize(reader);
+        }
+
         /// <summary>
         /// Answers one connection's requests until the client closes it.
         /// </summary>

@@ -59,17 +59,7 @@ namespace BioAcceso.Tests
             BAIntranetSettings settings = Settings(Device(TADevice.Types.T5PRO, 1, "127.0.0.2"));
             settings.AccessControlSWEnabled = true;
             settings.AccessControlConfigURL = URL;
-            BAIntranetDaemon daemon = new BAIntranetDaemon(settings);
-            try
-            {
-                daemon.Start();
-                WaitFor(() => Convert.ToInt32(Query("SELECT COUNT(*) FROM dispositivos WHERE online")) == 1, "the scan");
-            }
-            finally
-            {
-                daemon.Stop();
-                terminal.Stop();
-            }
+            ScanOnce(settings, () => Convert.ToInt32(Query("SELECT COUNT(*) FROM dispositivos WHERE online")) == 1, terminal);
             return terminal;
         }
 

@@ -18,17 +18,8 @@ namespace BioAcceso.Tests
             Execute("INSERT INTO empleados (id, id_equipos, nombre) VALUES (1001, 1, 'Ana Perez'), (1002, 2, 'Luis Gomez')");
             Execute("INSERT INTO dispositivos (id, online) VALUES (1, FALSE), (2, TRUE)");
             AnvizTerminal terminal = StartAnviz("127.0.0.2");
-            BAIntranetDaemon daemon = new BAIntranetDaemon(Settings(Device(TADevice.Types.T5PRO, 1, "127.0.0.2"), Device(TADevice.Types.EP300, 2, "127.0.0.9")));
-            try
-            {
-                daemon.Start();
-                WaitFor(() => Convert.ToInt32(Query("SELECT COUNT(*) FROM registros")) == 4 && (string)Query("SELECT ultimo_scan FROM dispositivos WHERE id = 1") != null, "the first scan");
-            }
-            finally
-            {
-                daemon.Stop();
-                terminal.Stop();
-            }
+            ScanOnce(Settings(Device(TADevice.Types.T5PRO, 1, "127.0.0.2"), Device(TADevice.Types.EP300, 2, "127.0.0.9")),
+                () => Convert.ToInt32(Query("SELECT COUNT(*) FROM registros")) == 4 && (string)Query("SELECT ultimo_scan FROM dispositivos WHERE id = 1") != null, terminal);
 
             Assert.Equal(1001, Convert.ToInt32(Query("SELECT cedula FROM registros WHERE empleado = 1 AND hora = '2026-12-14 08:01:10' AND entrada = 1 AND forma = 1")));
             Assert.Equal(-1, Convert.ToInt32(Query("SELECT cedula FROM registros WHERE empleado = 9 AND entrada = 0 AND forma = 4")));

@@ -24,17 +24,7 @@ namespace BioAcceso.Tests
             ResetDatabase();
             Execute("INSERT INTO dispositivos (id) VALUES (3)");
             FacepassTerminal terminal = StartFacepass("127.0.0.4");
-            BAIntranetDaemon daemon = new BAIntranetDaemon(Settings(FacepassDevice("facepass1")));
-            try
-            {
-                daemon.Start();
-                WaitFor(() => Convert.ToInt32(Query("SELECT COUNT(*) FROM dispositivos WHERE online AND usuarios_registrados = 3")) == 1, "the Facepass scan");
-            }
-            finally
-            {
-                daemon.Stop();
-                terminal.Stop();
-            }
+            ScanOnce(Settings(FacepassDevice("facepass1")), () => Convert.ToInt32(Query("SELECT COUNT(*) FROM dispositivos WHERE online AND usuarios_registrados = 3")) == 1, terminal);
 
             Assert.Equal(3, Convert.ToInt32(Query("SELECT COUNT(*) FROM registros WHERE dispositivo = 3")));
             Assert.Equal((int)TARecord.AuthenticationTypes.Face, Convert.ToInt32(Query("SELECT forma FROM registros WHERE hora = '2026-12-14 07:58:31' AND empleado = 1")));

@@ -115,6 +115,25 @@ namespace BioAcceso.Tests
             return settings;
         }
 
+        /// <summary>
+        /// Runs a daemon until scanned says its scan is stored, then stops it and the terminals.
+        /// </summary>
+        public static void ScanOnce(BAIntranetSettings settings, Func<bool> scanned, params StandInServer[] terminals)
+        {
+            BAIntranetDaemon daemon = new BAIntranetDaemon(settings);
+            try
+            {
+                daemon.Start();
+                WaitFor(scanned, "the scan");
+            }
+            finally
+            {
+                daemon.Stop();
+                foreach (StandInServer terminal in terminals)
+                    terminal.Stop();
+            }
+        }
+
         public static void WaitFor(Func<bool> condition, string what)
         {
             for (DateTime end = DateTime.Now.AddSeconds(30); !condition(); Thread.Sleep(200))
