@@ -932,8 +932,8 @@ namespace RG.BioAcceso.Daemons
             {
                 foreach (TADevice device in this.devices)
                 {
-                    ANVIZ.AnvizFPDevice anviz_device = (ANVIZ.AnvizFPDevice)device;
-                    if (anviz_device.Settings.ID == device_id && anviz_device.EnrolledUsers != null && anviz_device.EnrolledUsers.ContainsKey((uint)employee_id))
+                    ANVIZ.AnvizFPDevice anviz_device = device as ANVIZ.AnvizFPDevice;
+                    if (anviz_device != null && anviz_device.Settings.ID == device_id && anviz_device.EnrolledUsers != null && anviz_device.EnrolledUsers.ContainsKey((uint)employee_id))
                     {
                         TADevice.User employee = new TADevice.User((uint)employee_id);
                         employee.ShortName = name_on_device;
@@ -968,11 +968,11 @@ namespace RG.BioAcceso.Daemons
                 ANVIZ.AnvizFPDevice iter_device;
                 foreach (TADevice iter in this.devices)
                 {
-                    iter_device = (ANVIZ.AnvizFPDevice)iter;
+                    iter_device = iter as ANVIZ.AnvizFPDevice;
 
-                    if (iter_device.Settings.ID == source_device_id)
+                    if (iter_device != null && iter_device.Settings.ID == source_device_id)
                         source_device = iter_device;
-                    else if (iter_device.Settings.ID == target_device_id)
+                    else if (iter_device != null && iter_device.Settings.ID == target_device_id)
                         target_device = iter_device;
                 }
 
@@ -1038,8 +1038,8 @@ namespace RG.BioAcceso.Daemons
 
             foreach (TADevice device in this.devices)
             {
-                anviz_device = (ANVIZ.AnvizFPDevice)device;
-                if (device_id < 0 || anviz_device.Settings.ID == device_id)
+                anviz_device = device as ANVIZ.AnvizFPDevice;
+                if (anviz_device != null && (device_id < 0 || anviz_device.Settings.ID == device_id))
                     anviz_device.DeleteUser((uint)employee_id);
             }
 
@@ -1056,8 +1056,8 @@ namespace RG.BioAcceso.Daemons
 
                 foreach (TADevice device in this.devices)
                 {
-                    anviz_device = (ANVIZ.AnvizFPDevice)device;
-                    if (anviz_device.Settings.ID == device_id)
+                    anviz_device = device as ANVIZ.AnvizFPDevice;
+                    if (anviz_device != null && anviz_device.Settings.ID == device_id)
                     {
                         anviz_device.DeleteRecords();
                         this.Trace(String.Format("Se borro con exito los registros del dispositivo {0} ({1})", device_id, anviz_device.Settings.Name), TraceLevel.Info);
@@ -1080,9 +1080,9 @@ namespace RG.BioAcceso.Daemons
             {
                 foreach (TADevice device in this.devices)
                 {
-                    ANVIZ.AnvizFPDevice anviz_device = (ANVIZ.AnvizFPDevice)device;
+                    ANVIZ.AnvizFPDevice anviz_device = device as ANVIZ.AnvizFPDevice;
 
-                    if (anviz_device.Settings.ID == device_id)
+                    if (anviz_device != null && anviz_device.Settings.ID == device_id)
                     {
                         if (anviz_device.EnrolledUsers == null || (anviz_device.LastUsersBackup == null || (DateTime.Now - anviz_device.LastUsersBackup.Value).TotalHours > 1.0))
                         {
@@ -1127,8 +1127,8 @@ namespace RG.BioAcceso.Daemons
 
             foreach (TADevice device in this.devices)
             {
-                anviz_device = (ANVIZ.AnvizFPDevice)device;
-                if (device_id < 0 || anviz_device.Settings.ID == device_id)
+                anviz_device = device as ANVIZ.AnvizFPDevice;
+                if (anviz_device != null && (device_id < 0 || anviz_device.Settings.ID == device_id))
                     anviz_device.AllowAccessToEmployee((uint)employee_id);
             }
             return 0;
@@ -1140,8 +1140,8 @@ namespace RG.BioAcceso.Daemons
 
             foreach (TADevice device in this.devices)
             {
-                anviz_device = (ANVIZ.AnvizFPDevice)device;
-                if (device_id < 0 || anviz_device.Settings.ID == device_id)
+                anviz_device = device as ANVIZ.AnvizFPDevice;
+                if (anviz_device != null && (device_id < 0 || anviz_device.Settings.ID == device_id))
                     anviz_device.DenyAccessToEmployee((uint)employee_id);
             }
             return 0;
@@ -1153,8 +1153,8 @@ namespace RG.BioAcceso.Daemons
             {
                 foreach (TADevice device in this.devices)
                 {
-                    ANVIZ.AnvizFPDevice anviz_device = (ANVIZ.AnvizFPDevice)device;
-                    if (anviz_device.Settings.ID == deviceID)
+                    ANVIZ.AnvizFPDevice anviz_device = device as ANVIZ.AnvizFPDevice;
+                    if (anviz_device != null && anviz_device.Settings.ID == deviceID)
                     {
                         anviz_device.SetTimeZone((byte)timeZoneID, new ANVIZ.AnvizFPDevice.TimeZone(timeZoneID, mondaysFrom, mondaysUntil, tuesdaysFrom, tuedaysUntil, wednesdaysFrom, wednesdaysUntil, thursdaysFrom, thursdaysUntil, fridaysFrom, fridaysUntil, saturdaysFrom, saturdaysUntil, sundaysFrom, sundaysUntil));
                         return 0;

@@ -10,7 +10,7 @@ namespace BioAcceso.Tests
 {
     public class FacepassTests
     {
-        private static TADeviceSettings FacepassDevice(string password)
+        public static TADeviceSettings FacepassDevice(string password)
         {
             TADeviceSettings device = Device(TADevice.Types.Facepass, 3, "127.0.0.4");
             device.Username = "admin";

@@ -1101,6 +1101,9 @@ namespace RG.BioAcceso.Devices.ANVIZ {
         protected uint Send(byte command, int min_response_length, int max_response_length) {
             this.total_transactions++;
 
+            if (!this.Connected)
+                this.Connect();
+
             out_buffer[1] = (byte)((this.settings.ID >> 24) & 0xFF);
             out_buffer[2] = (byte)((this.settings.ID >> 16) & 0xFF);
             out_buffer[3] = (byte)((this.settings.ID >> 8) & 0xFF);
@@ -1110,10 +1113,6 @@ namespace RG.BioAcceso.Devices.ANVIZ {
             ushort crc = AnvizCrcCalculator.GetCRC16(out_buffer, 8);
             out_buffer[8] = (byte)(crc & 0xFF);
             out_buffer[9] = (byte)((crc >> 8) & 0xFF);
-
-
-            if (!this.Connected)
-                this.Connect();
 
             // limpiar buffer de lectura si es necesario
             if (this.network_stream.DataAvailable)
@@ -1247,6 +1246,9 @@ namespace RG.BioAcceso.Devices.ANVIZ {
         protected uint Send(byte command, int min_response_length, int max_response_length, params byte[] data) {
             this.total_transactions++;
 
+            if (!this.Connected)
+                this.Connect();
+
             out_buffer[1] = (byte)((this.settings.ID >> 24) & 0xFF);
             out_buffer[2] = (byte)((this.settings.ID >> 16) & 0xFF);
             out_buffer[3] = (byte)((this.settings.ID >> 8) & 0xFF);
@@ -1263,9 +1265,6 @@ namespace RG.BioAcceso.Devices.ANVIZ {
             ushort crc = AnvizCrcCalculator.GetCRC16(out_buffer, out_buffer_ptr);
             out_buffer[out_buffer_ptr++] = (byte)(crc & 0xFF);
             out_buffer[out_buffer_ptr++] = (byte)((crc >> 8) & 0xFF);
-
-            if (!this.Connected)
-                this.Connect();
 
             // limpiar buffer de lectura si es necesario
             if (this.network_stream.DataAvailable)
@@ -1342,6 +1341,9 @@ namespace RG.BioAcceso.Devices.ANVIZ {
         protected uint Send(NetworkStream stream, byte command, int expected_response_length, params byte[] data) {
             this.total_transactions++;
 
+            if (!this.Connected)
+                this.Connect();
+
             out_buffer[1] = (byte)((this.settings.ID >> 24) & 0xFF);
             out_buffer[2] = (byte)((this.settings.ID >> 16) & 0xFF);
             out_buffer[3] = (byte)((this.settings.ID >> 8) & 0xFF);
@@ -1358,9 +1360,6 @@ namespace RG.BioAcceso.Devices.ANVIZ {
             ushort crc = AnvizCrcCalculator.GetCRC16(out_buffer, out_buffer_ptr);
             out_buffer[out_buffer_ptr++] = (byte)(crc & 0xFF);
             out_buffer[out_buffer_ptr++] = (byte)((crc >> 8) & 0xFF);
-
-            if (!Connected)
-                Connect();
 
             // limpiar buffer de lectura si es necesario
             if (stream.DataAvailable)
