@@ -29,6 +29,7 @@ namespace BioAcceso.Tests
             Assert.Equal(3, Convert.ToInt32(Query("SELECT COUNT(*) FROM registros WHERE dispositivo = 3")));
             Assert.Equal((int)TARecord.AuthenticationTypes.Face, Convert.ToInt32(Query("SELECT forma FROM registros WHERE hora = '2026-12-14 07:58:31' AND empleado = 1")));
             Assert.Equal((int)TARecord.AuthenticationTypes.Card, Convert.ToInt32(Query("SELECT forma FROM registros WHERE empleado = 4")));
+            Assert.InRange(DateTime.Parse((string)Query("SELECT ultimo_scan FROM dispositivos WHERE id = 3")), DateTime.Now.AddMinutes(-1), DateTime.Now);
         }
 
         [Fact]
@@ -45,6 +46,14 @@ namespace BioAcceso.Tests
                 Assert.Equal(3, device.EnrolledUsersCount);
                 Assert.True(device.AccessIsAllowedToUser(4));
                 Assert.False(device.AccessIsAllowedToUser(5));
+
+                device.DenyAccessToUser(4);
+                Assert.Equal(1, terminal.FindUser(4).Status);
+                Assert.False(device.AccessIsAllowedToUser(4));
+                device.AllowAccessToUser(4);
+                Assert.Equal(0, terminal.FindUser(4).Status);
+                Assert.Equal(556677u, terminal.FindUser(4).Card);
+                Assert.Equal("Jorge Ruiz", terminal.FindUser(4).Name);
 
                 device.Enroll(new TADevice.User(9) { ShortName = "Nuevo" });
                 Assert.Equal("Nuevo", terminal.FindUser(9).Name);

@@ -133,7 +133,9 @@ namespace RG.BioAcceso.Devices.ANVIZ
             /// </summary>
             public bool FaceIsEnrolled { get { return face_is_enrolled; } }
 
-            public StatusTypes Status { get { return status; } }
+            public StatusTypes Status { get { return status; } set { status = value; } }
+
+            public uint CardID { get { return card_id; } }
 
             public PictureFormats PictureFormat { get { return picture_format; } }
 
@@ -498,12 +500,22 @@ namespace RG.BioAcceso.Devices.ANVIZ
 
         public override void AllowAccessToUser(uint user_id)
         {
-            throw new NotSupportedException();
+            SetUserStatus(user_id, FacepassUser.StatusTypes.Normal);
         }
 
         public override void DenyAccessToUser(uint user_id)
         {
-            throw new NotSupportedException();
+            SetUserStatus(user_id, FacepassUser.StatusTypes.Disabled);
+        }
+
+        /// <summary>
+        /// Re-sends the user as the last GetAllUsers read it (name and card id) with the given status.
+        /// </summary>
+        protected void SetUserStatus(uint user_id, FacepassUser.StatusTypes status)
+        {
+            FacepassUser user = (FacepassUser)enrolled_users[user_id];
+            EnrollUser(user_id, user.ShortName, null, FacepassUser.PictureFormats.None, null, user.CardID, status);
+            user.Status = status;
         }
 
         public override void DeleteUser(uint userid)
@@ -724,6 +736,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
             TARecord[] recs = GetRecords(0, new DateTime(2012, 10, 1), null);
             this.records.Add(recs); 
             this.last_integrity_scan = DateTime.Now;
+            this.last_scan = DateTime.Now;
             return recs;
         }
 
@@ -735,6 +748,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
             // again, and the collection's Add drops those duplicates.
             TARecord[] recs = GetRecords(0, this.recentmost_record, DateTime.Now);
             this.records.Add(recs);
+            this.last_scan = DateTime.Now;
             return recs;
         }
 
@@ -761,23 +775,30 @@ namespace RG.BioAcceso.Devices.ANVIZ
             return ul.ToArray();
         }
 
-        /// <summary>
-        /// Builds the user block in the same layout FacepassUser reads. Card id, department and the
-        /// applet id are zero, and a null or empty photo is sent with length 0.
-        /// </summary>
         public void EnrollUser(uint user_id, string short_name, byte[] picture_file_bytes, FacepassUser.PictureFormats photo_format, byte[] facial_signature)
         {
+            EnrollUser(user_id, short_name, picture_file_bytes, photo_format, facial_signature, 0, FacepassUser.StatusTypes.Normal);
+        }
+
+        /// <summary>
+        /// Builds the user block in the same layout FacepassUser reads. The card id (0: none) goes
+        /// as text, department and the applet id are zero, and a null or empty photo is sent with
+        /// length 0.
+        /// </summary>
+        public void EnrollUser(uint user_id, string short_name, byte[] picture_file_bytes, FacepassUser.PictureFormats photo_format, byte[] facial_signature, uint card_id, FacepassUser.StatusTypes status)
+        {
+            string card = card_id > 0 ? card_id.ToString() : "";
             int ptr = DATA_START_PTR;
             out_buffer[ptr++] = 0x00; // categoria: normal
 
             // user id
             WriteUint(user_id, out_buffer, ref ptr, 4, false);
 
-            // card id (lo deshabilitamos)
+            // card id y uni applet user id
             int i = 0;
             while (i < 36)
             {
-                out_buffer[ptr] = 0;
+                out_buffer[ptr] = (byte)(i < card.Length ? card[i] : 0);
                 i++; ptr++;
             }
 
@@ -794,13 +815,14 @@ namespace RG.BioAcceso.Devices.ANVIZ
 
             // departamento
             i = 0;
-            while (i < 5)
+            while (i < 4)
             {
                 out_buffer[ptr] = 0;
                 i++; ptr++;
             }
 
-            out_buffer[ptr++] = 0x01; // status: habilitado
+            out_buffer[ptr++] = (byte)status;
+            out_buffer[ptr++] = 0x01; // rostro registrado
 
             // foto del usuario
             out_buffer[ptr++] = (byte)(picture_file_bytes != null ? (int)photo_format : 0);
