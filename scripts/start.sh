@@ -6,10 +6,11 @@ cd "$(dirname "$0")/.."
 bash scripts/setup.sh
 
 # the terminals of src/baintranet.settings
-mysql -uroot bioacceso -e "INSERT IGNORE INTO dispositivos (id, nombre) VALUES (1, 'Entrada'), (2, 'Recepcion')"
+mysql -uroot bioacceso -e "INSERT IGNORE INTO dispositivos (id, nombre) VALUES (1, 'Entrada'), (2, 'Recepcion'), (3, 'Comedor')"
 terminals=stubs/Terminals/bin/Debug/net48/Terminals.exe
 mono $terminals anviz 127.0.0.2 stubs/anviz-sample.xml &
 mono $terminals facepass 127.0.0.3 stubs/facepass-sample.xml &
+mono $terminals zk 127.0.0.4 stubs/zk-sample.xml &
 # the web back end's access control configuration, served as a static file
 python3 -m http.server 8099 --bind 127.0.0.1 --directory stubs >/dev/null 2>&1 &
 trap 'kill $(jobs -p) 2>/dev/null' EXIT

@@ -1,68 +1,27 @@
 // STAND-IN for the ZKTeco SDK (zkemkeeper, a Windows COM library that can't be had here).
-// Only the members ZKFPDevice calls, under the SDK's names. Terminals live in memory, one per
-// address and port; AddTerminal (stand-in only) creates one that a test or a run fills with
-// users and log entries.
+// Only the members ZKFPDevice calls, under the SDK's names. It is the client of the stand-in
+// terminal (stubs/Terminals/ZKTerminal.cs) over TCP: each SDK call that reaches the terminal is one
+// request line, a command and tab-separated arguments, and one answer, "OK" with tab-separated
+// fields (for a list, its count and then a line per item) or "ERR" with the code for
+// GetLastError. The log entries and users a read brings are handed out one by one from memory.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net.Sockets;
 
 namespace zkemkeeper
 {
     public class CZKEM
     {
-        public class User
-        {
-            public string Name = "";
-            public string Password = "";
-            public int Privilege;
-            public bool Enabled = true;
-        }
+        private const string TIME_FORMAT = "yyyy-MM-dd HH:mm:ss";
 
-        public class LogEntry
-        {
-            public string EnrollNumber;
-            public int VerifyMode;
-            public int InOutMode;
-            public DateTime Time;
-            public int WorkCode;
-        }
-
-        /// <summary>
-        /// A terminal's memory: users, attendance log with the mark of the first new record,
-        /// clock (as an offset from this machine's) and serial number.
-        /// </summary>
-        public class Terminal
-        {
-            public string SerialNumber;
-            public SortedList<string, User> Users = new SortedList<string, User>();
-            public List<LogEntry> Log = new List<LogEntry>();
-            public int NewRecordsMark;
-            public TimeSpan ClockOffset;
-
-            public void AddUser(string enroll_number, string name, bool enabled)
-            {
-                Users[enroll_number] = new User { Name = name, Enabled = enabled };
-            }
-
-            public void AddLogEntry(string enroll_number, int verify_mode, int in_out_mode, DateTime time)
-            {
-                Log.Add(new LogEntry { EnrollNumber = enroll_number, VerifyMode = verify_mode, InOutMode = in_out_mode, Time = time });
-            }
-        }
-
-        private static readonly Dictionary<string, Terminal> terminals = new Dictionary<string, Terminal>();
-
-        public static Terminal AddTerminal(string ip, int port, string serial_number)
-        {
-            Terminal terminal = new Terminal { SerialNumber = serial_number };
-            lock (terminals)
-                terminals[ip + ":" + port] = terminal;
-            return terminal;
-        }
-
-        private Terminal terminal;
+        private TcpClient client;
+        private StreamReader reader;
+        private StreamWriter writer;
         private int last_error;
-        private Queue<LogEntry> log_buffer = new Queue<LogEntry>();
-        private Queue<KeyValuePair<string, User>> user_buffer = new Queue<KeyValuePair<string, User>>();
+        private Queue<string[]> log_buffer = new Queue<string[]>();
+        private Queue<string[]> user_buffer = new Queue<string[]>();
 
         private bool Fail(int error)
         {
@@ -70,21 +29,56 @@ namespace zkemkeeper
             return false;
         }
 
-        private bool Ready()
+        /// <summary>
+        /// Sends one request and reads its answer: the answer's fields, or null when it failed.
+        /// </summary>
+        private string[] Request(params object[] request)
         {
-            return terminal != null || Fail(-1);
+            if (client == null)
+            {
+                Fail(-1);
+                return null;
+            }
+            writer.WriteLine(string.Join("\t", request));
+            string[] answer = reader.ReadLine().Split('\t');
+            if (answer[0] == "OK")
+                return answer;
+            Fail(int.Parse(answer[1]));
+            return null;
+        }
+
+        private Queue<string[]> RequestList(params object[] request)
+        {
+            string[] answer = Request(request);
+            if (answer == null)
+                return null;
+            Queue<string[]> list = new Queue<string[]>();
+            for (int count = int.Parse(answer[1]); count > 0; count--)
+                list.Enqueue(reader.ReadLine().Split('\t'));
+            return list;
         }
 
         public bool Connect_Net(string IPAdd, int Portl)
         {
-            lock (terminals)
-                terminals.TryGetValue(IPAdd + ":" + Portl, out terminal);
-            return Ready();
+            Disconnect();
+            try
+            {
+                client = new TcpClient(IPAdd, Portl);
+            }
+            catch (SocketException)
+            {
+                return Fail(-1);
+            }
+            reader = new StreamReader(client.GetStream());
+            writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\n" };
+            return true;
         }
 
         public void Disconnect()
         {
-            terminal = null;
+            if (client != null)
+                client.Close();
+            client = null;
         }
 
         public void GetLastError(ref int dwErrorCode)
@@ -94,23 +88,22 @@ namespace zkemkeeper
 
         public bool GetSerialNumber(int dwMachineNumber, out string dwSerialNumber)
         {
-            dwSerialNumber = Ready() ? terminal.SerialNumber : null;
-            return terminal != null;
+            string[] answer = Request("SERIAL");
+            dwSerialNumber = answer != null ? answer[1] : null;
+            return answer != null;
         }
 
         public bool SetDeviceTime2(int dwMachineNumber, int dwYear, int dwMonth, int dwDay, int dwHour, int dwMinute, int dwSecond)
         {
-            if (!Ready())
-                return false;
-            terminal.ClockOffset = new DateTime(dwYear, dwMonth, dwDay, dwHour, dwMinute, dwSecond) - DateTime.Now;
-            return true;
+            return Request("SETTIME", new DateTime(dwYear, dwMonth, dwDay, dwHour, dwMinute, dwSecond).ToString(TIME_FORMAT)) != null;
         }
 
         public bool GetDeviceTime(int dwMachineNumber, ref int dwYear, ref int dwMonth, ref int dwDay, ref int dwHour, ref int dwMinute, ref int dwSecond)
         {
-            if (!Ready())
+            string[] answer = Request("TIME");
+            if (answer == null)
                 return false;
-            DateTime now = DateTime.Now + terminal.ClockOffset;
+            DateTime now = DateTime.ParseExact(answer[1], TIME_FORMAT, CultureInfo.InvariantCulture);
             dwYear = now.Year; dwMonth = now.Month; dwDay = now.Day;
             dwHour = now.Hour; dwMinute = now.Minute; dwSecond = now.Second;
             return true;
@@ -121,101 +114,89 @@ namespace zkemkeeper
         /// </summary>
         public bool GetDeviceStatus(int dwMachineNumber, int dwStatus, ref int dwValue)
         {
-            if (!Ready())
-                return false;
-            if (dwStatus == 2)
-                dwValue = terminal.Users.Count;
-            else if (dwStatus == 6)
-                dwValue = terminal.Log.Count;
-            else
-                return Fail(-4);
-            return true;
+            string[] answer = Request("STATUS", dwStatus);
+            if (answer != null)
+                dwValue = int.Parse(answer[1]);
+            return answer != null;
         }
 
-        private bool ReadLog(int from)
+        /// <summary>
+        /// A read with no entries answers false with error 0.
+        /// </summary>
+        private bool ReadLog(string which)
         {
-            if (!Ready())
+            Queue<string[]> log = RequestList("LOG", which);
+            if (log == null)
                 return false;
-            log_buffer = new Queue<LogEntry>(terminal.Log.GetRange(from, terminal.Log.Count - from));
-            terminal.NewRecordsMark = terminal.Log.Count;
-            return log_buffer.Count > 0 || Fail(0);
+            log_buffer = log;
+            return log.Count > 0 || Fail(0);
         }
 
         public bool ReadGeneralLogData(int dwMachineNumber)
         {
-            return ReadLog(0);
+            return ReadLog("all");
         }
 
         public bool ReadNewGLogData(int dwMachineNumber)
         {
-            return Ready() && ReadLog(terminal.NewRecordsMark);
+            return ReadLog("new");
         }
 
         public bool SSR_GetGeneralLogData(int dwMachineNumber, out string dwEnrollNumber, out int dwVerifyMode, out int dwInOutMode,
             out int dwYear, out int dwMonth, out int dwDay, out int dwHour, out int dwMinute, out int dwSecond, ref int dwWorkCode)
         {
-            LogEntry e = log_buffer.Count > 0 ? log_buffer.Dequeue() : new LogEntry { EnrollNumber = "" };
-            dwEnrollNumber = e.EnrollNumber;
-            dwVerifyMode = e.VerifyMode;
-            dwInOutMode = e.InOutMode;
-            dwYear = e.Time.Year; dwMonth = e.Time.Month; dwDay = e.Time.Day;
-            dwHour = e.Time.Hour; dwMinute = e.Time.Minute; dwSecond = e.Time.Second;
-            dwWorkCode = e.WorkCode;
-            return e.EnrollNumber != "" || Fail(0);
+            string[] e = log_buffer.Count > 0 ? log_buffer.Dequeue() : new[] { "", "0", "0", DateTime.MinValue.ToString(TIME_FORMAT), "0" };
+            DateTime time = DateTime.ParseExact(e[3], TIME_FORMAT, CultureInfo.InvariantCulture);
+            dwEnrollNumber = e[0];
+            dwVerifyMode = int.Parse(e[1]);
+            dwInOutMode = int.Parse(e[2]);
+            dwYear = time.Year; dwMonth = time.Month; dwDay = time.Day;
+            dwHour = time.Hour; dwMinute = time.Minute; dwSecond = time.Second;
+            dwWorkCode = int.Parse(e[4]);
+            return e[0] != "" || Fail(0);
         }
 
         public bool ClearGLog(int dwMachineNumber)
         {
-            if (!Ready())
-                return false;
-            terminal.Log.Clear();
-            terminal.NewRecordsMark = 0;
-            return true;
+            return Request("CLEARLOG") != null;
         }
 
         public bool ReadAllUserID(int dwMachineNumber)
         {
-            if (!Ready())
+            Queue<string[]> users = RequestList("USERS");
+            if (users == null)
                 return false;
-            user_buffer = new Queue<KeyValuePair<string, User>>(terminal.Users);
+            user_buffer = users;
             return true;
         }
 
+        /// <summary>
+        /// A user's fields are its enroll number, name, password, privilege and enabled flag.
+        /// </summary>
         public bool SSR_GetAllUserInfo(int dwMachineNumber, out string dwEnrollNumber, out string Name, out string Password, out int Privilege, out bool Enabled)
         {
-            KeyValuePair<string, User> u = user_buffer.Count > 0 ? user_buffer.Dequeue() : new KeyValuePair<string, User>("", new User());
-            dwEnrollNumber = u.Key;
-            Name = u.Value.Name;
-            Password = u.Value.Password;
-            Privilege = u.Value.Privilege;
-            Enabled = u.Value.Enabled;
-            return u.Key != "" || Fail(0);
-        }
-
-        private User FindUser(string dwEnrollNumber)
-        {
-            User user = null;
-            if (Ready() && !terminal.Users.TryGetValue(dwEnrollNumber, out user))
-                Fail(0);
-            return user;
+            string[] u = user_buffer.Count > 0 ? user_buffer.Dequeue() : new[] { "", "", "", "0", "False" };
+            dwEnrollNumber = u[0];
+            Name = u[1];
+            Password = u[2];
+            Privilege = int.Parse(u[3]);
+            Enabled = bool.Parse(u[4]);
+            return u[0] != "" || Fail(0);
         }
 
         public bool SSR_GetUserInfo(int dwMachineNumber, string dwEnrollNumber, out string Name, out string Password, out int Privilege, out bool Enabled)
         {
-            User user = FindUser(dwEnrollNumber) ?? new User { Enabled = false };
-            Name = user.Name;
-            Password = user.Password;
-            Privilege = user.Privilege;
-            Enabled = user.Enabled;
-            return terminal != null && terminal.Users.ContainsKey(dwEnrollNumber);
+            string[] u = Request("USER", dwEnrollNumber) ?? new[] { "", "", "", "", "0", "False" };
+            Name = u[2];
+            Password = u[3];
+            Privilege = int.Parse(u[4]);
+            Enabled = bool.Parse(u[5]);
+            return u[0] == "OK";
         }
 
         public bool SSR_EnableUser(int dwMachineNumber, string dwEnrollNumber, bool bFlag)
         {
-            User user = FindUser(dwEnrollNumber);
-            if (user != null)
-                user.Enabled = bFlag;
-            return user != null;
+            return Request("ENABLE", dwEnrollNumber, bFlag) != null;
         }
 
         /// <summary>
@@ -223,7 +204,7 @@ namespace zkemkeeper
         /// </summary>
         public bool SSR_DeleteEnrollData(int dwMachineNumber, string dwEnrollNumber, int dwBackupNumber)
         {
-            return FindUser(dwEnrollNumber) != null && terminal.Users.Remove(dwEnrollNumber);
+            return Request("DELETE", dwEnrollNumber, dwBackupNumber) != null;
         }
     }
 }

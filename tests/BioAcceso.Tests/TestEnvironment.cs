@@ -90,6 +90,11 @@ namespace BioAcceso.Tests
             return Start(FacepassTerminal.Load(RepoPath("stubs/facepass-sample.xml")), address);
         }
 
+        public static ZKTerminal StartZK(string address)
+        {
+            return Start(ZKTerminal.Load(RepoPath("stubs/zk-sample.xml")), address);
+        }
+
         private static T Start<T>(T terminal, string address) where T : StandInServer
         {
             terminal.Output = TextWriter.Null;
