@@ -12,7 +12,7 @@ CREATE TABLE IF NOT EXISTS dispositivos (
   online BOOLEAN NOT NULL DEFAULT FALSE,
   registros INT NOT NULL DEFAULT 0,
   usuarios_registrados INT NOT NULL DEFAULT 0,
-  ultimo_scan VARCHAR(19) NULL               -- 'yyyy-MM-ddTHH:mm:ss', or 'null' before the first scan
+  ultimo_scan DATETIME NULL                  -- NULL before the first scan
 );
 
 CREATE TABLE IF NOT EXISTS registros (

@@ -45,7 +45,7 @@ namespace RG.BioAcceso.Cloud {
 					"AccountID={0}&ServiceID={1}&Password={2}",
 					settings.AccountID,
 					settings.ServiceID,
-					settings.ServicePassword
+					WebUtility.UrlEncode (settings.ServicePassword)
 				);
 
 				request = (HttpWebRequest) WebRequest.Create (SEND_REPORT_URL);
@@ -122,17 +122,15 @@ namespace RG.BioAcceso.Cloud {
 				// The length is the UTF-8 byte count, not the character count.
 				request.ContentLength = post_data.Length;
 
-				Stream request_stream = request.GetRequestStream ();
-				request_stream.Write (post_data, 0, post_data.Length);
-				request_stream.Close ();
+				using (Stream request_stream = request.GetRequestStream ()) {
+					request_stream.Write (post_data, 0, post_data.Length);
+				}
 
-				HttpWebResponse response = (HttpWebResponse) request.GetResponse ();
-
-				StreamReader reader = new StreamReader (response.GetResponseStream ());
-				string response_output = reader.ReadToEnd ().Trim ();
-				reader.Close ();
-				
-				response.Close ();
+				string response_output;
+				using (HttpWebResponse response = (HttpWebResponse) request.GetResponse ())
+				using (StreamReader reader = new StreamReader (response.GetResponseStream ())) {
+					response_output = reader.ReadToEnd ().Trim ();
+				}
 
 				// Any non-empty reply body counts as a failure, so a successful upload must return
 				// nothing but whitespace.

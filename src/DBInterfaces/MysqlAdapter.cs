@@ -203,11 +203,11 @@ namespace RG.BioAcceso.DBInterfaces
             {
                 foreach (TADevice device in devices)
                 {
-                    string updquery = "UPDATE dispositivos SET online = {0}, registros = {1}, usuarios_registrados = {2}, ultimo_scan = '{3}' WHERE id = {4}";
-                    // A missing LastScan is written as the text null inside quotes, so the column
-                    // receives the string rather than SQL NULL.
+                    string updquery = "UPDATE dispositivos SET online = {0}, registros = {1}, usuarios_registrados = {2}, ultimo_scan = @ultimo_scan WHERE id = {3}";
+                    // A missing LastScan is written as SQL NULL.
                     MySqlCommand updcmd = new MySqlCommand(String.Format(updquery, device.Online, device.RecordsCount, device.EnrolledUsersCount,
-                        device.LastScan.HasValue ? device.LastScan.Value.ToString("s") : "null", device.Settings.ID), mysql_db_connection);
+                        device.Settings.ID), mysql_db_connection);
+                    updcmd.Parameters.AddWithValue("@ultimo_scan", device.LastScan.HasValue ? (object)device.LastScan.Value : DBNull.Value);
                     updcmd.ExecuteNonQuery();
                 }
             }

@@ -195,24 +195,22 @@ namespace RG.BioAcceso.Daemons
         /// <returns>Respuesta del daemon.</returns>
         public static string SendSimpleMessage(string message)
         {
-            TcpClient client = new TcpClient("localhost", BAIntranetDaemon.SIMPLE_MSG_SERVER_PORT);
+            using (TcpClient client = new TcpClient("localhost", BAIntranetDaemon.SIMPLE_MSG_SERVER_PORT))
+            using (NetworkStream stream = client.GetStream())
+            {
+                Byte[] data = System.Text.Encoding.ASCII.GetBytes(message);
 
-            Byte[] data = System.Text.Encoding.ASCII.GetBytes(message);
+                // Enviar el mensaje
+                stream.Write(data, 0, data.Length);
 
-            NetworkStream stream = client.GetStream();
+                data = new Byte[256];
 
-            // Enviar el mensaje
-            stream.Write(data, 0, data.Length);
+                String responseData = String.Empty;
+                Int32 bytes = stream.Read(data, 0, data.Length);
+                responseData = System.Text.Encoding.ASCII.GetString(data, 0, bytes);
 
-            data = new Byte[256];
-
-            String responseData = String.Empty;
-            Int32 bytes = stream.Read(data, 0, data.Length);
-            responseData = System.Text.Encoding.ASCII.GetString(data, 0, bytes);
-
-            stream.Close();
-            client.Close();
-            return responseData;
+                return responseData;
+            }
         }
 
         /// <summary>
@@ -494,10 +492,15 @@ namespace RG.BioAcceso.Daemons
                 StreamReader reader = new StreamReader(response.GetResponseStream());
                 XmlSerializer xmlSer = new XmlSerializer(typeof(AccessControlConfig));
 
-                new_config = (AccessControlConfig)xmlSer.Deserialize(reader);
-
-                reader.Dispose();
-                response.Close();
+                try
+                {
+                    new_config = (AccessControlConfig)xmlSer.Deserialize(reader);
+                }
+                finally
+                {
+                    reader.Dispose();
+                    response.Close();
+                }
 
                 // chequeo si la configuracion ha cambiado
                 if (access_control_config == null || new_config.LastModified > access_control_config.LastModified)
@@ -820,7 +823,7 @@ namespace RG.BioAcceso.Daemons
                     /////////////////////////////////////////////////////            
                     foreach (TADevice device in devices)
                     {
-                        if (device.CommunicationOK && device.RecordsCount >= device.Settings.RecordsHighLimit)
+                        if (device.CommunicationOK && device.RecordsCount < device.Settings.RecordsHighLimit)
                         {
                             try
                             {
@@ -912,8 +915,10 @@ namespace RG.BioAcceso.Daemons
             if (device_index >= this.running_config.Devices.Length)
                 return 1;
 
+            bool mutex_acquired = false;
             try
             {
+                mutex_acquired = AcquireScanMutex();
                 ((ANVIZ.AnvizAccessControlDevice)this.devices[device_index]).OpenDoor();
                 this.Trace(String.Format("Se abrio la puerta del dispositivo {0}", this.devices[device_index].Settings.Name), TraceLevel.Info);
             }
@@ -922,14 +927,21 @@ namespace RG.BioAcceso.Daemons
                 this.Trace(String.Format("Ocurrio un error al intentar abrir la puerta del dispositivo {0}: {1}", device_index, e.Message), TraceLevel.Error);
                 return 2;
             }
+            finally
+            {
+                if (mutex_acquired)
+                    ReleaseScanMutex();
+            }
 
             return 0;
         }
 
         public int UpdateEmployee(int device_id, int employee_id, string name_on_device)
         {
+            bool mutex_acquired = false;
             try
             {
+                mutex_acquired = AcquireScanMutex();
                 foreach (TADevice device in this.devices)
                 {
                     ANVIZ.AnvizFPDevice anviz_device = device as ANVIZ.AnvizFPDevice;
@@ -949,6 +961,11 @@ namespace RG.BioAcceso.Daemons
             {
                 this.Trace(String.Format("Ocurrio un error al intentar actualizar el empleado {0} del dispositivo {1}: {2}", employee_id, device_id, e.Message), TraceLevel.Error);
                 return 2;
+            }
+            finally
+            {
+                if (mutex_acquired)
+                    ReleaseScanMutex();
             }
         }
 
@@ -1036,11 +1053,19 @@ namespace RG.BioAcceso.Daemons
         {
             ANVIZ.AnvizFPDevice anviz_device;
 
-            foreach (TADevice device in this.devices)
+            AcquireScanMutex();
+            try
             {
-                anviz_device = device as ANVIZ.AnvizFPDevice;
-                if (anviz_device != null && (device_id < 0 || anviz_device.Settings.ID == device_id))
-                    anviz_device.DeleteUser((uint)employee_id);
+                foreach (TADevice device in this.devices)
+                {
+                    anviz_device = device as ANVIZ.AnvizFPDevice;
+                    if (anviz_device != null && (device_id < 0 || anviz_device.Settings.ID == device_id))
+                        anviz_device.DeleteUser((uint)employee_id);
+                }
+            }
+            finally
+            {
+                ReleaseScanMutex();
             }
 
             return this.GetEmployees(device_id);
@@ -1048,8 +1073,10 @@ namespace RG.BioAcceso.Daemons
 
         public int DeleteRecords(int device_id)
         {
+            bool mutex_acquired = false;
             try
             {
+                mutex_acquired = AcquireScanMutex();
                 this.Trace("Se ha solicitado el borrado de registros del dispositivo " + device_id, TraceLevel.Info);
 
                 ANVIZ.AnvizFPDevice anviz_device;
@@ -1072,12 +1099,19 @@ namespace RG.BioAcceso.Daemons
                 this.Trace(String.Format("Ocurrio un error al intentar borrar los registros del dispositivo {0}: {1}", device_id, e.Message), TraceLevel.Error);
                 return 2;
             }
+            finally
+            {
+                if (mutex_acquired)
+                    ReleaseScanMutex();
+            }
         }
 
         public string GetEmployees(int device_id)
         {
+            bool mutex_acquired = false;
             try
             {
+                mutex_acquired = AcquireScanMutex();
                 foreach (TADevice device in this.devices)
                 {
                     ANVIZ.AnvizFPDevice anviz_device = device as ANVIZ.AnvizFPDevice;
@@ -1104,7 +1138,7 @@ namespace RG.BioAcceso.Daemons
 
                             const string FORMAT = "{{\"id\":{0},\"accesoPermitido\":{1},\"nombreEnDispositivo\":\"{2}\"}}";
 
-                            sb.AppendFormat(FORMAT, user.ID.ToString(), (user.AttendanceMode == anviz_device.DefaultAttendanceMode) ? "true" : "false", user.ShortName);
+                            sb.AppendFormat(FORMAT, user.ID.ToString(), (user.AttendanceMode == anviz_device.DefaultAttendanceMode) ? "true" : "false", user.ShortName.Replace("\\", "\\\\").Replace("\"", "\\\""));
 
                             i++;
                         }
@@ -1114,8 +1148,14 @@ namespace RG.BioAcceso.Daemons
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                this.Trace(String.Format("Ocurrio un error al intentar listar los empleados del dispositivo {0}: {1}", device_id, e.Message), TraceLevel.Error);
+            }
+            finally
+            {
+                if (mutex_acquired)
+                    ReleaseScanMutex();
             }
 
             return "";
@@ -1125,11 +1165,19 @@ namespace RG.BioAcceso.Daemons
         {
             ANVIZ.AnvizFPDevice anviz_device;
 
-            foreach (TADevice device in this.devices)
+            AcquireScanMutex();
+            try
             {
-                anviz_device = device as ANVIZ.AnvizFPDevice;
-                if (anviz_device != null && (device_id < 0 || anviz_device.Settings.ID == device_id))
-                    anviz_device.AllowAccessToEmployee((uint)employee_id);
+                foreach (TADevice device in this.devices)
+                {
+                    anviz_device = device as ANVIZ.AnvizFPDevice;
+                    if (anviz_device != null && (device_id < 0 || anviz_device.Settings.ID == device_id))
+                        anviz_device.AllowAccessToEmployee((uint)employee_id);
+                }
+            }
+            finally
+            {
+                ReleaseScanMutex();
             }
             return 0;
         }
@@ -1138,19 +1186,29 @@ namespace RG.BioAcceso.Daemons
         {
             ANVIZ.AnvizFPDevice anviz_device;
 
-            foreach (TADevice device in this.devices)
+            AcquireScanMutex();
+            try
             {
-                anviz_device = device as ANVIZ.AnvizFPDevice;
-                if (anviz_device != null && (device_id < 0 || anviz_device.Settings.ID == device_id))
-                    anviz_device.DenyAccessToEmployee((uint)employee_id);
+                foreach (TADevice device in this.devices)
+                {
+                    anviz_device = device as ANVIZ.AnvizFPDevice;
+                    if (anviz_device != null && (device_id < 0 || anviz_device.Settings.ID == device_id))
+                        anviz_device.DenyAccessToEmployee((uint)employee_id);
+                }
+            }
+            finally
+            {
+                ReleaseScanMutex();
             }
             return 0;
         }
 
         public int SetTimeZone(int deviceID, int timeZoneID, int mondaysFrom, int mondaysUntil, int tuesdaysFrom, int tuedaysUntil, int wednesdaysFrom, int wednesdaysUntil, int thursdaysFrom, int thursdaysUntil, int fridaysFrom, int fridaysUntil, int saturdaysFrom, int saturdaysUntil, int sundaysFrom, int sundaysUntil)
         {
+            bool mutex_acquired = false;
             try
             {
+                mutex_acquired = AcquireScanMutex();
                 foreach (TADevice device in this.devices)
                 {
                     ANVIZ.AnvizFPDevice anviz_device = device as ANVIZ.AnvizFPDevice;
@@ -1168,16 +1226,44 @@ namespace RG.BioAcceso.Daemons
                 this.Trace(String.Format("Ocurrio un error al intentar configurar la zona horaria {0} del dispositivo {1}: {2}", timeZoneID, deviceID, e.Message), TraceLevel.Error);
                 return 2;
             }
+            finally
+            {
+                if (mutex_acquired)
+                    ReleaseScanMutex();
+            }
         }
 
         #endregion
 
 
+        /// <summary>
+        /// Toma el mutex de scan, como TransferEmployees, para hablar con los dispositivos desde el
+        /// servicio: el hilo de scan lo cede al terminar el dispositivo en curso.
+        /// </summary>
+        private bool AcquireScanMutex()
+        {
+            mutex_required = true;
+            if (!scan_mutex.WaitOne(10000))
+            {
+                this.mutex_required = false;
+                throw new Exception("No se pudo obtener el mutex (hay un scan en proceso). Por favor intente nuevamente en unos segundos.");
+            }
+            return true;
+        }
+
+        private void ReleaseScanMutex()
+        {
+            this.mutex_required = false;
+            scan_mutex.ReleaseMutex();
+        }
+
         private void Trace(string msg, TraceLevel trace_level)
         {
             try
             {
-                if (this.running_config.TraceLevel == TraceLevel.Off || this.running_config.TraceLevel < trace_level)
+                // sin configuracion (fallo su carga) se escribe todo en el archivo de log
+                TraceLevel config_trace_level = (this.running_config != null) ? this.running_config.TraceLevel : TraceLevel.Verbose;
+                if (config_trace_level == TraceLevel.Off || config_trace_level < trace_level)
                 {
                     if (this.monitoring_server == null || !this.monitoring_server.RemoteClientIsTracing)
                         return; // solo imprimo si el nivel de traceo es adecuado
@@ -1186,10 +1272,10 @@ namespace RG.BioAcceso.Daemons
                 string trace_str = String.Format("{0}: {1}\r\n", DateTime.Now.ToString(EVENT_TIMESTAMP_FORMAT), msg);
 
 
-                if (this.running_config.EnableConsoleOutput)
+                if (this.running_config != null && this.running_config.EnableConsoleOutput)
                     Console.Write(trace_str);
 
-                if (this.running_config.TraceLevel >= trace_level)
+                if (config_trace_level >= trace_level)
                     System.Diagnostics.Trace.Write(trace_str);
 
                 if (this.monitoring_server != null && this.monitoring_server.RemoteClientIsTracing)

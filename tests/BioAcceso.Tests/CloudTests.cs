@@ -123,11 +123,11 @@ namespace BioAcceso.Tests
             TADevice disabled = Device(TADevice.Types.EP300, 2, "127.0.0.3").CreateDevice();
             disabled.Settings.ScanEnabled = false;
             devices.Add(2, disabled);
-            SiteReport report = new SiteReport(new BACloudSettings(7, 9, "clave de prueba"), devices);
+            SiteReport report = new SiteReport(new BACloudSettings(7, 9, "clave de prueba&1+1%"), devices);
             try
             {
                 report.Transmit();
-                Assert.Equal("AccountID=7&ServiceID=9&Password=clave de prueba&DeviceStatus=ID,SN,Type,EnrolledUsers,EnrolledFingerprints,RecordsCount,LastScan,LastSync,LastCleaning"
+                Assert.Equal("AccountID=7&ServiceID=9&Password=clave+de+prueba%261%2B1%25&DeviceStatus=ID,SN,Type,EnrolledUsers,EnrolledFingerprints,RecordsCount,LastScan,LastSync,LastCleaning"
                     + "%3B1%2C0%2C(unknown)%2C-1%2C0%2C0%2Cnull%2Cnull%2Cnull", posted);
 
                 reply = "cuenta suspendida";

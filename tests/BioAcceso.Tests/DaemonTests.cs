@@ -19,12 +19,12 @@ namespace BioAcceso.Tests
             Execute("INSERT INTO dispositivos (id, online) VALUES (1, FALSE), (2, TRUE)");
             AnvizTerminal terminal = StartAnviz("127.0.0.2");
             ScanOnce(Settings(Device(TADevice.Types.T5PRO, 1, "127.0.0.2"), Device(TADevice.Types.EP300, 2, "127.0.0.9")),
-                () => Convert.ToInt32(Query("SELECT COUNT(*) FROM registros")) == 4 && (string)Query("SELECT ultimo_scan FROM dispositivos WHERE id = 1") != null, terminal);
+                () => Convert.ToInt32(Query("SELECT COUNT(*) FROM registros")) == 4 && Query("SELECT ultimo_scan FROM dispositivos WHERE id = 1") is DateTime, terminal);
 
             Assert.Equal(1001, Convert.ToInt32(Query("SELECT cedula FROM registros WHERE empleado = 1 AND hora = '2026-12-14 08:01:10' AND entrada = 1 AND forma = 1")));
             Assert.Equal(-1, Convert.ToInt32(Query("SELECT cedula FROM registros WHERE empleado = 9 AND entrada = 0 AND forma = 4")));
             Assert.Equal("1,4,3", Query("SELECT CONCAT_WS(',', online, registros, usuarios_registrados) FROM dispositivos WHERE id = 1"));
-            Assert.Equal("0,null", Query("SELECT CONCAT_WS(',', online, ultimo_scan) FROM dispositivos WHERE id = 2"));
+            Assert.Equal(1, Convert.ToInt32(Query("SELECT COUNT(*) FROM dispositivos WHERE id = 2 AND NOT online AND ultimo_scan IS NULL")));
             Assert.Equal(0, terminal.Records.Count - terminal.NewRecordsFrom);
         }
 

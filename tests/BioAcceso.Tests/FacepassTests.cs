@@ -29,7 +29,7 @@ namespace BioAcceso.Tests
             Assert.Equal(3, Convert.ToInt32(Query("SELECT COUNT(*) FROM registros WHERE dispositivo = 3")));
             Assert.Equal((int)TARecord.AuthenticationTypes.Face, Convert.ToInt32(Query("SELECT forma FROM registros WHERE hora = '2026-12-14 07:58:31' AND empleado = 1")));
             Assert.Equal((int)TARecord.AuthenticationTypes.Card, Convert.ToInt32(Query("SELECT forma FROM registros WHERE empleado = 4")));
-            Assert.InRange(DateTime.Parse((string)Query("SELECT ultimo_scan FROM dispositivos WHERE id = 3")), DateTime.Now.AddMinutes(-1), DateTime.Now);
+            Assert.InRange((DateTime)Query("SELECT ultimo_scan FROM dispositivos WHERE id = 3"), DateTime.Now.AddMinutes(-1), DateTime.Now);
         }
 
         [Fact]
