@@ -104,12 +104,12 @@ namespace BioAcceso.Stubs
         }
 
         /// <summary>
-        /// The login is the 16-byte user name, then MD5 of the password and the challenge in the
-        /// order the client received it reversed.
+        /// The login is 32 bytes: the 16-byte user name, then MD5 of the password and the challenge
+        /// in the order the client received it reversed.
         /// </summary>
         private bool LoginIsValid(byte[] data, byte[] challenge)
         {
-            if (data.Length < 32 || Encoding.ASCII.GetString(data, 0, 16).TrimEnd('\0') != UserName)
+            if (data.Length != 32 || Encoding.ASCII.GetString(data, 0, 16).TrimEnd('\0') != UserName)
                 return false;
             byte[] secret = Encoding.ASCII.GetBytes(Password).Concat(challenge.Reverse()).ToArray();
             byte[] md5 = MD5.Create().ComputeHash(secret);

@@ -188,7 +188,7 @@ namespace RG.BioAcceso.Devices.ANVIZ {
             int[] timeZones;
             byte[] data;
             /// <summary>
-            /// Group ids 2 to 16 map to the 14 slots of accessGroups at index id - 2. Each time
+            /// Group ids 2 to 16 map to the 15 slots of accessGroups at index id - 2. Each time
             /// zone number is truncated to a byte.
             /// </summary>
             public AccessGroup(int id, int timeZone1, int timeZone2, int timeZone3, int timeZone4) {
@@ -368,7 +368,7 @@ namespace RG.BioAcceso.Devices.ANVIZ {
             out_buffer[0] = 0xA5;
             this.settings.ID = 1;
             this.timeZones = new TimeZone[32];
-            this.accessGroups = new AccessGroup[14];
+            this.accessGroups = new AccessGroup[15];
         }
         public AnvizFPDevice(string name)
             : this() {
@@ -383,12 +383,12 @@ namespace RG.BioAcceso.Devices.ANVIZ {
         protected Thread scanningThread;
 
         /// <summary>
-        /// An open connection is closed first. Connect also reads the record summary, so a failed
+        /// A previous connection is closed first. Connect also reads the record summary, so a failed
         /// summary request makes Connect throw.
         /// </summary>
         public override void Connect() {
 
-            if (this.Connected)
+            if (this.tcpClient != null)
                 this.Disconnect();
 
             this.tcpClient = new TcpClient(AddressFamily.InterNetwork);
@@ -428,7 +428,7 @@ namespace RG.BioAcceso.Devices.ANVIZ {
                 // TC500 and TC550 take their serial from the configured device ID instead of
                 // asking the device. The others return it in bytes 17 to 20, big-endian.
                 if (device_type_code == "TC500" || device_type_code == "TC550")
-                    this.sn = this.settings.ID;
+                    this.sn = result = this.settings.ID;
                 else {
                     Send(0x24, 27, 27);
                     result = (uint)in_buffer[20];
@@ -1058,7 +1058,7 @@ namespace RG.BioAcceso.Devices.ANVIZ {
             if (accessGroupID < 2 || accessGroupID > 16)
                 throw new Exception("AccessGroup ID must range between 2 and 16");
             if (this.accessGroups == null)
-                this.accessGroups = new AccessGroup[14];
+                this.accessGroups = new AccessGroup[15];
             
             AccessGroup cached = this.accessGroups[accessGroupID - 2];
             AccessGroup accessGroup = new AccessGroup(accessGroupID, timeZone1, timeZone2, timeZone3, timeZone4);
@@ -1130,16 +1130,20 @@ namespace RG.BioAcceso.Devices.ANVIZ {
                     expected_byte_count = 0;
                     network_stream.Write(out_buffer, 0, 10);
                     // A read that returns 0 bytes counts as one failed attempt. With max_retries =
-                    // 2, the request is re-sent over a fresh connection at most once.
+                    // 2, the request is re-sent over a fresh connection at most once, and its
+                    // reply is read from the start.
                     while (expected_byte_count < min_response_length && fix_attempted < max_retries) {
-                        expected_byte_count += network_stream.Read(in_buffer, expected_byte_count, in_buffer.Length - expected_byte_count);
-                        if (expected_byte_count == 0) {
+                        int read_count = network_stream.Read(in_buffer, expected_byte_count, in_buffer.Length - expected_byte_count);
+                        expected_byte_count += read_count;
+                        if (read_count == 0) {
                             fix_attempted++;
                             if (fix_attempted < max_retries) {
                                 if (resend) {
                                     resend = false;
+                                    byte[] request = (byte[])out_buffer.Clone(); // Connect sends its own command
                                     this.Connect();
-                                    network_stream.Write(out_buffer, 0, 10);
+                                    expected_byte_count = 0;
+                                    network_stream.Write(request, 0, 10);
                                 }
                             }
                         } else if (expected_byte_count >= 6) {
@@ -1212,7 +1216,10 @@ namespace RG.BioAcceso.Devices.ANVIZ {
             // deserializar la respuesta
             int byte_count = 0;
             while (byte_count < expected_response_length) {
-                byte_count += stream.Read(in_buffer, byte_count, in_buffer.Length - byte_count);
+                int read_count = stream.Read(in_buffer, byte_count, in_buffer.Length - byte_count);
+                if (read_count == 0) // the device closed the connection
+                    throw new UnexpectedResponseLength(command, byte_count, expected_response_length);
+                byte_count += read_count;
                 if (byte_count >= 6) {
                     if (in_buffer[5] != (command | 0x80) || (in_buffer[6] != ACK_SUCCESS))
                         throw new NackResponseException(command);
@@ -1284,8 +1291,9 @@ namespace RG.BioAcceso.Devices.ANVIZ {
                     expected_byte_count = 0;
                     network_stream.Write(out_buffer, 0, out_buffer_ptr);
                     while (expected_byte_count < min_response_length && fix_attempted < max_retries) {
-                        expected_byte_count += network_stream.Read(in_buffer, expected_byte_count, in_buffer.Length - expected_byte_count);
-                        if (expected_byte_count == 0) {
+                        int read_count = network_stream.Read(in_buffer, expected_byte_count, in_buffer.Length - expected_byte_count);
+                        expected_byte_count += read_count;
+                        if (read_count == 0) {
                             fix_attempted++;
                             if (fix_attempted < max_retries) {
                                 if (resend) {
@@ -1370,7 +1378,10 @@ namespace RG.BioAcceso.Devices.ANVIZ {
             // deserializar la respuesta
             int read_bytes = 0;
             while (read_bytes < expected_response_length) {
-                read_bytes += stream.Read(in_buffer, read_bytes, in_buffer.Length - read_bytes);
+                int read_count = stream.Read(in_buffer, read_bytes, in_buffer.Length - read_bytes);
+                if (read_count == 0) // the device closed the connection
+                    throw new UnexpectedResponseLength(command, read_bytes, expected_response_length);
+                read_bytes += read_count;
                 if (read_bytes >= 6) {
                     if (in_buffer[5] != (command | 0x80) || (in_buffer[6] != ACK_SUCCESS))
                         throw new NackResponseException(command);

@@ -133,8 +133,9 @@ namespace RG.BioAcceso.Devices.ANVIZ
                 while (passcode.Length < passcode_length)
                     passcode = "0" + passcode;
             }
-            // The cast to int makes a 4-byte value of 0x80000000 or more negative.
-            card_code = (int)SerializationToolbox.GetUint(in_buffer, ref ptr, 4);
+            // Four 0xFF bytes mean there is no card (-1), as UploadEmployeeInfo writes it.
+            uint card = SerializationToolbox.GetUint(in_buffer, ref ptr, 4);
+            card_code = (card == 0xFFFFFFFF) ? -1L : card;
 
             short_name = "";
 
@@ -226,7 +227,8 @@ namespace RG.BioAcceso.Devices.ANVIZ
                 while (passcode.Length < passcode_length)
                     passcode = "0" + passcode;
             }
-            card_code = (int)SerializationToolbox.GetUint(in_buffer, ref ptr, 4);
+            uint card = SerializationToolbox.GetUint(in_buffer, ref ptr, 4);
+            card_code = (card == 0xFFFFFFFF) ? -1L : card;
 
             short_name = "";
 
@@ -354,6 +356,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
             {
                 if (value != access_allowed)
                 {
+                    byte old_group = group;
                     access_allowed = value;
                     if (device != null)
                     {
@@ -365,6 +368,9 @@ namespace RG.BioAcceso.Devices.ANVIZ
                         }
                         catch (Exception ex)
                         {
+                            // the device keeps the old access, and so does this user
+                            access_allowed = !value;
+                            group = old_group;
                             BACloudDaemon.TraceManager.Trace("Ocurrio un error al intentar cambiar el tipo de acceso al empleado \"" + short_name + "\": " + ex.Message, System.Diagnostics.TraceLevel.Error);
                         }
                     }
@@ -393,9 +399,9 @@ namespace RG.BioAcceso.Devices.ANVIZ
             {
                 if (value == card_code) return;
 
-                // Any value that is negative or 0x00FFFFFF or higher is stored as the "no card"
-                // sentinel.
-                if (value >= 0 && value < 0x00FFFFFF) 
+                // Any value that is negative, or 0x00FFFFFF or higher (0xFFFFFFFF or higher with
+                // 32-digit card IDs), is stored as the "no card" sentinel.
+                if (value >= 0 && (value < 0x00FFFFFF || card_id_length == CardIdTypes._32digits && value < 0xFFFFFFFF)) 
                     card_code = value;
                 else
                     card_code = 0x00FFFFFF;

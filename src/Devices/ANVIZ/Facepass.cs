@@ -598,8 +598,8 @@ namespace RG.BioAcceso.Devices.ANVIZ
                 l++; ptr++;
             }
 
-            // Data length is 16 + 16 = 32 bytes, since ptr is now password_ptr plus 16.
-            SendData(Commands.AUTH_AUTHENTICATE, ptr, true);
+            // Data length is 16 + 16 = 32 bytes: the username and the MD5 that ends at ptr.
+            SendData(Commands.AUTH_AUTHENTICATE, ptr - DATA_START_PTR, true);
 
             string serial_number = "";
             // Serial number is 16 ASCII characters at offset 46 of the reply. A value that is not
@@ -619,7 +619,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
         /// <returns></returns>
         public override void Connect()
         {
-            if (Connected)
+            if (tcpClient != null)
                 Disconnect();
 
             tcpClient = new TcpClient(AddressFamily.InterNetwork);
