@@ -28,7 +28,7 @@ namespace RG.BioAcceso.Devices.Suprema {
 
         public int DeviceType {
             get { return device_type; }
-            set { device_type = value; }
+            set { device_type = value; tcp_port = GuessTcpUdpPort(); }
         }
 
         public override bool Connected {
@@ -69,8 +69,8 @@ namespace RG.BioAcceso.Devices.Suprema {
 
         public SupremaDevice(int bs_sdk_device_type) {
             device_type = bs_sdk_device_type;
-            // Picks the port from the device type passed in; the parameterless constructor keeps
-            // 1471.
+            // Picks the port from the device type passed in, as setting DeviceType does; the
+            // parameterless constructor keeps 1471.
             tcp_port = GuessTcpUdpPort();
         }
 
@@ -136,7 +136,8 @@ namespace RG.BioAcceso.Devices.Suprema {
         }
 
         override public void Dispose() {
-            
+            if (Connected)
+                Disconnect();
         }
 
         override public DateTime GetCurrentTimeAndDate() {
@@ -222,9 +223,6 @@ namespace RG.BioAcceso.Devices.Suprema {
                 case (int)DeviceTypes.BioEntryW:
                 case (int)DeviceTypes.XpassSlim2:
                     {
-                        // Room for every log on the device, assuming each read returns no more
-                        // than m_NumOfLog records.
-                        IntPtr record_mem = System.Runtime.InteropServices.Marshal.AllocHGlobal(m_NumOfLog * System.Runtime.InteropServices.Marshal.SizeOf(typeof(BSSDK.BSLogRecord)));
                         int totalCount = 0, returnedCount = 0;
                         int maxNumOfLog = 0;
                         // A single read returns up to 32768 records on BioStation and 8192 on the
@@ -234,6 +232,9 @@ namespace RG.BioAcceso.Devices.Suprema {
                         } else {
                             maxNumOfLog = 8192;
                         }
+                        // Room for every log counted on the device and one more batch: a read
+                        // starts only while at most m_NumOfLog records are in the buffer.
+                        IntPtr record_mem = System.Runtime.InteropServices.Marshal.AllocHGlobal((m_NumOfLog + maxNumOfLog) * System.Runtime.InteropServices.Marshal.SizeOf(typeof(BSSDK.BSLogRecord)));
                         do {
                             ret = 0;
                             // Each batch is written right after the previous one in the buffer.
@@ -248,7 +249,7 @@ namespace RG.BioAcceso.Devices.Suprema {
                                 throw new Exception("Cannot read log records. Got error code " + ret + " from BS_SDK.dll");
                             }
                             totalCount += returnedCount;
-                        } while (returnedCount == maxNumOfLog);
+                        } while (returnedCount == maxNumOfLog && totalCount <= m_NumOfLog);
                         for (int i = 0; i < totalCount; i++) {
                             BSSDK.BSLogRecord r = (BSSDK.BSLogRecord)System.Runtime.InteropServices.Marshal.PtrToStructure(new IntPtr(record_mem.ToInt32() + i * System.Runtime.InteropServices.Marshal.SizeOf(typeof(BSSDK.BSLogRecord))), typeof(BSSDK.BSLogRecord));
                             // Only successful authentications become records; face events are
@@ -266,11 +267,11 @@ namespace RG.BioAcceso.Devices.Suprema {
                 case (int)DeviceTypes.BioStation2:
                 case (int)DeviceTypes.FStation:
                     {
-                        IntPtr record_mem = System.Runtime.InteropServices.Marshal.AllocHGlobal(m_NumOfLog * System.Runtime.InteropServices.Marshal.SizeOf(typeof(BSSDK.BSLogRecordEx)));
                         int totalCount = 0, returnedCount = 0;
                         int maxNumOfLog = 0;
                         // Extended records come in batches of up to 21845 on these types.
                         maxNumOfLog = 21845;
+                        IntPtr record_mem = System.Runtime.InteropServices.Marshal.AllocHGlobal((m_NumOfLog + maxNumOfLog) * System.Runtime.InteropServices.Marshal.SizeOf(typeof(BSSDK.BSLogRecordEx)));
                         do {
                             ret = 0;
                             IntPtr record = new IntPtr(record_mem.ToInt32() + totalCount * System.Runtime.InteropServices.Marshal.SizeOf(typeof(BSSDK.BSLogRecordEx)));
@@ -284,7 +285,7 @@ namespace RG.BioAcceso.Devices.Suprema {
                                 throw new Exception("Cannot read log records");
                             }
                             totalCount += returnedCount;
-                        } while (returnedCount == maxNumOfLog);
+                        } while (returnedCount == maxNumOfLog && totalCount <= m_NumOfLog);
                         for (int i = 0; i < totalCount; i++) {
                             BSSDK.BSLogRecordEx r = (BSSDK.BSLogRecordEx)System.Runtime.InteropServices.Marshal.PtrToStructure(new IntPtr(record_mem.ToInt32() + i * System.Runtime.InteropServices.Marshal.SizeOf(typeof(BSSDK.BSLogRecordEx))), typeof(BSSDK.BSLogRecordEx));
                             if (r.eventType == (int)BSSDK.EventCode.SuccessIdPin || r.eventType == (int)BSSDK.EventCode.SuccessVerify || r.eventType == (int)BSSDK.EventCode.SuccessIdentify || r.eventType == (int)BSSDK.EventCode.SuccessFace) {
@@ -309,8 +310,10 @@ namespace RG.BioAcceso.Devices.Suprema {
 
         override public void DeleteRecords() {
             int records_deleted = 0;
-            // The SDK return code is ignored, so a failed delete raises no error here.
-            BSSDK.BS_DeleteAllLog(m_Handle, 0, ref records_deleted);
+            int ret = BSSDK.BS_DeleteAllLog(m_Handle, 0, ref records_deleted);
+            if (ret != (int)BSSDK.ErrorCode.Success) {
+                throw new Exception("Failed to delete the device logs. Error: " + ret);
+            }
         }
 
         override public void DeleteUser(UInt32 userid) {

@@ -41,7 +41,7 @@ namespace RG.BioAcceso.Devices.Suprema
         private API.OnErrorOccured cbOnErrorOccured;
 
 		/// <summary>
-		/// Never changed here, so Connected stays false unless a subclass sets it.
+		/// Not used by this SDK: Connected follows deviceID.
 		/// </summary>
 		protected int m_Handle = -1;
 
@@ -63,7 +63,7 @@ namespace RG.BioAcceso.Devices.Suprema
         {
             get
             {
-                return m_Handle >= 0;
+                return deviceID != 0;
             }
         }
 
@@ -97,8 +97,7 @@ namespace RG.BioAcceso.Devices.Suprema
         {
             if (settings == null) { throw new NullSettingsException(); }
 
-            // The flag is static, so only the first instance initializes the SDK; later instances
-            // keep sdkContext at IntPtr.Zero.
+            // Each instance initializes the SDK once, in a context of its own that Dispose releases.
             if (!bs_sdk_initialized)
             {
                 InitializeBioStarSDK();
@@ -167,6 +166,8 @@ namespace RG.BioAcceso.Devices.Suprema
             {
                 Console.WriteLine("Got error({0}).", result);
             }
+            else
+                deviceID = 0;
         }
 
         public override void Dispose()
@@ -226,7 +227,9 @@ namespace RG.BioAcceso.Devices.Suprema
             }
             catch (Exception e)
             {
-                full_backup_days_fails = full_backup_days;
+                // A window no larger than one step does not cap the growth, so it can grow again.
+                if (full_backup_days > full_backup_days_increment)
+                    full_backup_days_fails = full_backup_days;
                 // Integer halving; after repeated failures it reaches 0, which fetches only from
                 // the current moment on.
                 full_backup_days /= 2;
@@ -270,17 +273,24 @@ namespace RG.BioAcceso.Devices.Suprema
 					IntPtr eventPtr = queryPtr;
 					// Events lie in one contiguous block; the loop steps by the marshalled size of
 					// BS2Event.
-					for (int i = 0; i < numOfLog; ++i)
+					try
 					{
-						BS2Event item = (BS2Event)Marshal.PtrToStructure(eventPtr, eventItemType);
+						for (int i = 0; i < numOfLog; ++i)
+						{
+							BS2Event item = (BS2Event)Marshal.PtrToStructure(eventPtr, eventItemType);
 
-						logs.Add(ToTARecord(item));
+							// door and system events carry no user ID
+							if (item.userID[0] != 0)
+								logs.Add(ToTARecord(item));
 
-						eventPtr = (IntPtr)(eventPtr.ToInt64() + (int)itemSize);
+							eventPtr = (IntPtr)(eventPtr.ToInt64() + (int)itemSize);
+						}
 					}
-					// The SDK buffer is released only when events came back; if ToTARecord throws
-					// partway, it is not released.
-					API.BS2_ReleaseObject(queryPtr);
+					finally
+					{
+						// The SDK buffer is released only when events came back.
+						API.BS2_ReleaseObject(queryPtr);
+					}
 				}
 			}
 			else
@@ -329,8 +339,7 @@ namespace RG.BioAcceso.Devices.Suprema
 			char[] removeChars ={'\0'};
 			enrl_id = enrl_id.TrimEnd(removeChars);
 
-            // An empty or non-numeric ID throws and aborts the whole fetch; uint.Parse also throws
-            // on non-digits.
+            // An empty or non-numeric ID throws; FetchRecords skips the events with no user ID.
             if (enrl_id.Length == 0) { throw new Exception("Blank user ID"); }
 			
             TARecord rtn = new TARecord(deviceID, 
@@ -400,7 +409,7 @@ namespace RG.BioAcceso.Devices.Suprema
             throw new NotImplementedException();
         }
         #region private stuf
-        private static bool bs_sdk_initialized = false;
+        private bool bs_sdk_initialized = false;
 
 
         /// <summary>
