@@ -40,15 +40,15 @@ namespace RG.BioAcceso
         /// <param name="record"></param>
         public new void Add(TARecord record)
         {
-            // Walks to the first record not earlier than the new one, so adding costs O(n). Equal
-            // times with a different employee or device are put before the existing record.
+            // Walks to the first record later than the new one, so adding costs O(n). Equal times
+            // with a different employee or device are put after the existing records.
             for (int i = 0; i < Count; i++)
             {
                 if (record.DateTime <= this[i].DateTime)
                 {
                     if (record.DateTime == this[i].DateTime && record.EmployeeID == this[i].EmployeeID && record.DeviceID == this[i].DeviceID)
                         return; // record already exists
-                    else
+                    else if (record.DateTime < this[i].DateTime)
                     {
                         Insert(i, record);
                         return;

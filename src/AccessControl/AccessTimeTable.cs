@@ -132,11 +132,11 @@ namespace RG.BioAcceso.AccessControl {
         }
 
         public bool AccessIsAllowedNow() {
-            Time t = new Time(DateTime.Now);
+            DateTime now = DateTime.Now;
+            Time t = new Time(now);
 
-            // Uses DateTime.Now a second time, so a call just across midnight may check the new
-            // day against the time taken a moment before.
-            int day_of_week = (int) DateTime.Now.DayOfWeek;
+            // The day and the time come from the same moment.
+            int day_of_week = (int) now.DayOfWeek;
 
             // Special case if both values are identical, then access
             // is never allowed.

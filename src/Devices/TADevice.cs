@@ -155,9 +155,10 @@ namespace RG.BioAcceso.Devices
                         string[] IDs = value.Split(',');
                         if (IDs != null && IDs.Length > 0)
                         {
-                            enroll_on_array = new uint[IDs.Length];
+                            uint[] parsed = new uint[IDs.Length];
                             for (int i = 0; i < IDs.Length; i++)
-                                enroll_on_array[i] = uint.Parse(IDs[i]);
+                                parsed[i] = uint.Parse(IDs[i]);
+                            enroll_on_array = parsed;
                         }
                         else
                             enroll_on_array = null;
@@ -363,7 +364,9 @@ namespace RG.BioAcceso.Devices
                 string data = "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
                 byte[] buffer = System.Text.Encoding.ASCII.GetBytes(data);
                 int timeout = 3 * 1000; // 3 seconds
-                System.Net.NetworkInformation.PingReply reply = ping.Send(settings.IP, timeout, buffer, options);
+                System.Net.NetworkInformation.PingReply reply;
+                using (ping)
+                    reply = ping.Send(settings.IP, timeout, buffer, options);
                 connected = reply.Status == System.Net.NetworkInformation.IPStatus.Success;
                 if (connected)
                 {
@@ -530,14 +533,14 @@ namespace RG.BioAcceso.Devices
             }
 
             /// <summary>
-            /// The hash uses user and finger, but Equals compares template bytes. Equal templates
-            /// belonging to different users can therefore hash differently.
+            /// The hash is taken from the template bytes that Equals compares.
             /// </summary>
             public override int GetHashCode()
             {
-                // Only the low 4 bits of the finger index survive. User IDs at or above 2^28 lose
-                // their high bits in the shift.
-                return ((int)user_id << 4) | ((int)finger_index & 0x0F);
+                int hash = 0;
+                for (int i = 0; template != null && i < template.Length && i < FINGERPRINT_TEMPLATE_LENGTH; i++)
+                    hash = hash * 31 + template[i];
+                return hash;
             }
         }
 

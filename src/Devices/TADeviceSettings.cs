@@ -85,20 +85,18 @@ namespace RG.BioAcceso.Devices
             {
                 try
                 {
-                    // The range array is created lazily. Until a valid window has been set it
-                    // stays null, so CanBeClearedNow returns false.
-                    if (time_window_range == null) time_window_range = new int[2];
+                    // The range is kept only once both ends parse. Until a valid window has been
+                    // set it stays null, so CanBeClearedNow returns false.
+                    int[] range = new int[2];
                     string[] hourange = value.Split('-');
                     for (int j = 0; j < 2; j++)
                     {
                         string[] hm = hourange[j].Trim().Split(':');
                         int m = int.Parse(hm[0]) * 60;
                         m += int.Parse(hm[1]);
-                        // If the first half parses but the second throws, only
-                        // time_window_range[0] is overwritten. The stored string still shows the
-                        // old window.
-                        time_window_range[j] = m;
+                        range[j] = m;
                     }
+                    time_window_range = range;
                     time_window_allowed_for_cleaning = value;
                 }
                 catch (Exception) { }
@@ -121,9 +119,10 @@ namespace RG.BioAcceso.Devices
                     else
                     {
                         string[] IDs = value.Split(',');
-                        frequent_users_array = new uint[IDs.Length];
+                        uint[] parsed = new uint[IDs.Length];
                         for (int i = 0; i < IDs.Length; i++)
-                            frequent_users_array[i] = uint.Parse(IDs[i]);
+                            parsed[i] = uint.Parse(IDs[i]);
+                        frequent_users_array = parsed;
                     }
                     frequent_users_string = value;
                     // This must run after the array is assigned so the merged
@@ -173,9 +172,10 @@ namespace RG.BioAcceso.Devices
                     else
                     {
                         string[] IDs = value.Split(',');
-                        enrolled_users_array = new uint[IDs.Length];
+                        uint[] parsed = new uint[IDs.Length];
                         for (int i = 0; i < IDs.Length; i++)
-                            enrolled_users_array[i] = uint.Parse(IDs[i]);
+                            parsed[i] = uint.Parse(IDs[i]);
+                        enrolled_users_array = parsed;
                     }
                     enrolled_users_string = value;
                     SetEnrolledAndFrequentUsersArray();
