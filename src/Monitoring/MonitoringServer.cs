@@ -32,8 +32,7 @@ namespace RG.BioAcceso.Monitoring
 					set
 					{
 						// Saving the port first matters because the listening thread keeps looping
-						// only while monitor_port is above zero, so setting 0 lets it end after
-						// the current client leaves.
+						// only while monitor_port is above zero, so setting 0 lets it end.
 						this.monitor_port = value;
 
 						// Any failure here is swallowed, so a port that cannot be used gives no
@@ -45,21 +44,21 @@ namespace RG.BioAcceso.Monitoring
 								if( null != remote_client && remote_client.Connected )
 										remote_client.Close();
 
+								// Stopping the listener wakes a thread blocked in
+								// AcceptTcpClient, which then listens on the new port, or
+								// ends when the port is 0.
+								if( null != this.tcp_listener )
+										this.tcp_listener.Stop();
+
 								if( value > 0 ) //Hacerlo funcionar de nuevo
 								{
-										// A new thread starts only when none is running; a thread
-										// blocked in AcceptTcpClient is not in the Running state,
-										// so a second thread may be started here.
-										if( null == this.listening_thread || ThreadState.Running != this.listening_thread.ThreadState )
+										// A new thread starts only when none is alive; the
+										// one there listens on the new port.
+										if( null == this.listening_thread || !this.listening_thread.IsAlive )
 										{
 												this.listening_thread = new Thread(this.listeningThread);
 												listening_thread.Start();
 										}
-
-												// This listener is thrown away: the thread replaces
-												// tcp_listener with its own before it accepts a
-												// connection.
-												this.tcp_listener = new TcpListener(this.local_address, value);
 								}
 
 						}
@@ -193,8 +192,17 @@ namespace RG.BioAcceso.Monitoring
 										if( null != this.remote_client && this.remote_client.Connected )
 												this.remote_client.Close();
 								}
-								catch( Exception )
+								catch( Exception e )
 								{
+										// The session's client is released. A listener that cannot
+										// start is tried again a second later, and the log tells why.
+										if( null != this.remote_client )
+												this.remote_client.Close();
+										if( this.monitor_port > 0 )
+										{
+												System.Diagnostics.Trace.WriteLine("Consola de monitoreo en el puerto " + this.monitor_port + ": " + e.Message);
+												Thread.Sleep(1000);
+										}
 								}
 						}
 				}

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Text;
 using RG.BioAcceso.Daemons;
 using RG.BioAcceso.Devices;
+using RG.BioAcceso.Monitoring;
 using BioAcceso.Stubs;
 using Xunit;
 using static BioAcceso.Tests.TestEnvironment;
@@ -39,6 +40,31 @@ namespace BioAcceso.Tests
             Assert.Equal("unknown command", BAIntranetDaemon.SendSimpleMessage("status"));
             Assert.Equal("done", BAIntranetDaemon.SendSimpleMessage("stop"));
             WaitFor(() => !BAIntranetDaemon.IsThereAnyOtherInstanceAlive(), "the message port to close");
+        }
+
+        private static bool Answers(int port)
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", port))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        [Fact]
+        public void MonitoringConsoleMovesToANewPortAndStopsAtZero()
+        {
+            MonitoringServer server = new MonitoringServer(18024);
+            WaitFor(() => Answers(18024), "the console");
+            server.MonitoringPort = 18025;
+            WaitFor(() => Answers(18025), "the console on its new port");
+            Assert.False(Answers(18024));
+            server.MonitoringPort = 0;
+            WaitFor(() => !Answers(18025), "the console to stop");
         }
 
         private static string ReadUntil(NetworkStream stream, string text)
