@@ -999,13 +999,7 @@ namespace RG.BioAcceso.Daemons
                 if (target_device == null)
                     return 2;
 
-                mutex_required = true;
-                mutex_acquired = scan_mutex.WaitOne(10000);
-                if (!mutex_acquired)
-                {
-                    this.mutex_required = false;
-                    throw new Exception("No se pudo obtener el mutex (hay un scan en proceso). Por favor intente nuevamente en unos segundos.");
-                }
+                mutex_acquired = AcquireScanMutex();
 
                 int users_transfered = 0;
                 foreach (TADevice.User employee in source_device.EnrolledUsers.Values)
@@ -1237,8 +1231,8 @@ namespace RG.BioAcceso.Daemons
 
 
         /// <summary>
-        /// Toma el mutex de scan, como TransferEmployees, para hablar con los dispositivos desde el
-        /// servicio: el hilo de scan lo cede al terminar el dispositivo en curso.
+        /// Toma el mutex de scan para hablar con los dispositivos desde el servicio: el hilo de
+        /// scan lo cede al terminar el dispositivo en curso.
         /// </summary>
         private bool AcquireScanMutex()
         {
