@@ -88,10 +88,10 @@ namespace RG.BioAcceso.Devices
                     // The range is kept only once both ends parse. Until a valid window has been
                     // set it stays null, so CanBeClearedNow returns false.
                     int[] range = new int[2];
-                    string[] hourange = value.Split('-');
+                    string[] hour_range = value.Split('-');
                     for (int j = 0; j < 2; j++)
                     {
-                        string[] hm = hourange[j].Trim().Split(':');
+                        string[] hm = hour_range[j].Trim().Split(':');
                         int m = int.Parse(hm[0]) * 60;
                         m += int.Parse(hm[1]);
                         range[j] = m;
@@ -323,9 +323,9 @@ namespace RG.BioAcceso.Devices
                     }
                     else
                     {
-                        // Despite the name, this holds the longer length. The loop walks both
-                        // arrays together and bounds-checks each one individually.
-                        int min_length =
+                        // The loop walks both arrays together up to the longer length and
+                        // bounds-checks each one individually.
+                        int max_length =
                             enrolled_users_array.Length > frequent_users_array.Length ?
                             enrolled_users_array.Length : frequent_users_array.Length;
                         // Using a SortedList keyed by ID removes duplicates and sorts the result.
@@ -333,7 +333,7 @@ namespace RG.BioAcceso.Devices
                         SortedList<uint, uint> enrolled_and_frequent = new SortedList<uint, uint>(enrolled_users_array.Length + frequent_users_array.Length);
                         // Copy both lists
                         int i;
-                        for (i = 0; i < min_length; i++)
+                        for (i = 0; i < max_length; i++)
                         {
                             if (i < enrolled_users_array.Length && !enrolled_and_frequent.ContainsKey(enrolled_users_array[i]))
                                 enrolled_and_frequent.Add(enrolled_users_array[i], enrolled_users_array[i]);

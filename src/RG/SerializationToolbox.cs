@@ -39,7 +39,7 @@ namespace RG {
         }
 
         /// <summary>
-        /// Defaults big_endian to false.
+        /// Defaults little_endian to false.
         /// </summary>
         static public uint GetUint(byte[] buffer, ref int ptr, int bytes) {
             return GetUint(buffer, ref ptr, bytes, false);
@@ -49,11 +49,11 @@ namespace RG {
         /// Reads bytes from buffer at ptr and advances ptr past them; callers rely on the updated
         /// ptr for the next field.
         /// </summary>
-        static public uint GetUint(byte[] buffer, ref int ptr, int bytes, bool big_endian) {
+        static public uint GetUint(byte[] buffer, ref int ptr, int bytes, bool little_endian) {
             uint ints = 0;
-            if(big_endian) {
+            if(little_endian) {
                 for (int i = 0; i < bytes; i++) {
-                    // With big_endian set, the first byte lands in the low bits: bytes 01 02 give
+                    // With little_endian set, the first byte lands in the low bits: bytes 01 02 give
                     // 0x0201.
                     ints |= (uint)((buffer[ptr++]) << (i * 8));
                 }            

@@ -749,12 +749,12 @@ namespace RG.BioAcceso.Devices.ANVIZ {
             } catch (NackResponseException e) {
                 // A rejection of 0x72 flips the stored encoding before rethrowing, so the next
                 // call tries the other encoding.
-                TADeviceSettings.EncodingTypes olden = this.settings.Encoding;
+                TADeviceSettings.EncodingTypes old_encoding = this.settings.Encoding;
                 if (this.settings.Encoding == TADeviceSettings.EncodingTypes.UNICODE)
                     this.settings.Encoding = TADeviceSettings.EncodingTypes.ANSI;
                 else
                     this.settings.Encoding = TADeviceSettings.EncodingTypes.UNICODE;
-                throw new Exception(String.Format("El dispositivo '{0}' rechazo el comando 0x72 utilizando la codificacion '{1}'. Se ha cambiado automaticamente la codificacion de caracteres a '{2}'", this.settings.Name, olden, this.settings.Encoding));
+                throw new Exception(String.Format("El dispositivo '{0}' rechazo el comando 0x72 utilizando la codificacion '{1}'. Se ha cambiado automaticamente la codificacion de caracteres a '{2}'", this.settings.Name, old_encoding, this.settings.Encoding));
             }
 
             this.last_scan = DateTime.Now;
@@ -1119,34 +1119,34 @@ namespace RG.BioAcceso.Devices.ANVIZ {
                 this.network_stream.Read(in_buffer, 0, in_buffer.Length);
 
             int max_retries = 2;
-            byte fix_attempted = 0;
+            byte failed_attempts = 0;
             bool success = false;
             bool resend = true;
 
-            int expected_byte_count = 0;
+            int received_byte_count = 0;
 
             do {
                 try {
-                    expected_byte_count = 0;
+                    received_byte_count = 0;
                     network_stream.Write(out_buffer, 0, 10);
                     // A read that returns 0 bytes counts as one failed attempt. With max_retries =
                     // 2, the request is re-sent over a fresh connection at most once, and its
                     // reply is read from the start.
-                    while (expected_byte_count < min_response_length && fix_attempted < max_retries) {
-                        int read_count = network_stream.Read(in_buffer, expected_byte_count, in_buffer.Length - expected_byte_count);
-                        expected_byte_count += read_count;
+                    while (received_byte_count < min_response_length && failed_attempts < max_retries) {
+                        int read_count = network_stream.Read(in_buffer, received_byte_count, in_buffer.Length - received_byte_count);
+                        received_byte_count += read_count;
                         if (read_count == 0) {
-                            fix_attempted++;
-                            if (fix_attempted < max_retries) {
+                            failed_attempts++;
+                            if (failed_attempts < max_retries) {
                                 if (resend) {
                                     resend = false;
                                     byte[] request = (byte[])out_buffer.Clone(); // Connect sends its own command
                                     this.Connect();
-                                    expected_byte_count = 0;
+                                    received_byte_count = 0;
                                     network_stream.Write(request, 0, 10);
                                 }
                             }
-                        } else if (expected_byte_count >= 6) {
+                        } else if (received_byte_count >= 6) {
                             // The acknowledgement is checked as soon as the header bytes have
                             // arrived, so a rejection stops the read early.
                             if (in_buffer[5] != (command | 0x80) || (in_buffer[6] != ACK_SUCCESS)) {
@@ -1155,7 +1155,7 @@ namespace RG.BioAcceso.Devices.ANVIZ {
                         }
                     }
 
-                    if (fix_attempted < max_retries)
+                    if (failed_attempts < max_retries)
                         success = true;
 
                 } catch (System.IO.IOException e) {
@@ -1163,33 +1163,33 @@ namespace RG.BioAcceso.Devices.ANVIZ {
                 } catch (NackResponseException e) {
                     throw e;
                 } catch (Exception e) {
-                    fix_attempted++;
+                    failed_attempts++;
                 }
-            } while (!success && fix_attempted < max_retries);
+            } while (!success && failed_attempts < max_retries);
 
 
             // While byte 5 is 0xDF, the first 25 bytes are treated as a separate frame and
             // removed. If nothing remains after that, a new read fills the buffer. For example, 25
             // + 29 bytes received leaves the 29-byte reply at offset 0.
             while (in_buffer[5] == 0xDF) {
-                if (expected_byte_count > 25) {
-                    for (int i = 0, src = 25, max = (expected_byte_count - 25); i < max; i++, src++)
+                if (received_byte_count > 25) {
+                    for (int i = 0, src = 25, max = (received_byte_count - 25); i < max; i++, src++)
                         in_buffer[i] = in_buffer[src];
-                    expected_byte_count -= 25;
+                    received_byte_count -= 25;
                 } else {
-                    expected_byte_count = network_stream.Read(in_buffer, 0, in_buffer.Length);
+                    received_byte_count = network_stream.Read(in_buffer, 0, in_buffer.Length);
                 }
             }
 
             // Only the two lengths the caller allows are accepted. GetAllUsers uses the difference
             // between them to tell ANSI replies from UNICODE replies.
-            if (expected_byte_count != min_response_length && expected_byte_count != max_response_length)
-                throw new UnexpectedResponseLength(command, expected_byte_count, min_response_length);
+            if (received_byte_count != min_response_length && received_byte_count != max_response_length)
+                throw new UnexpectedResponseLength(command, received_byte_count, min_response_length);
             
 
             this.successful_transactions++;
 
-            return (uint)expected_byte_count;
+            return (uint)received_byte_count;
         }
         /// <summary>
         /// Same exchange on a caller-supplied stream, with no retries and a single exact reply
@@ -1278,69 +1278,69 @@ namespace RG.BioAcceso.Devices.ANVIZ {
                 this.network_stream.Read(in_buffer, 0, in_buffer.Length);
 
             int max_retries = 2;
-            int fix_attempted = 0;
+            int failed_attempts = 0;
             bool success = false;
             // resend starts as false here, so a 0-byte read is only counted as an attempt and
             // never reconnects.
             bool resend = false;
 
-            int expected_byte_count = 0;
+            int received_byte_count = 0;
 
             do {
                 try {
-                    expected_byte_count = 0;
+                    received_byte_count = 0;
                     network_stream.Write(out_buffer, 0, out_buffer_ptr);
-                    while (expected_byte_count < min_response_length && fix_attempted < max_retries) {
-                        int read_count = network_stream.Read(in_buffer, expected_byte_count, in_buffer.Length - expected_byte_count);
-                        expected_byte_count += read_count;
+                    while (received_byte_count < min_response_length && failed_attempts < max_retries) {
+                        int read_count = network_stream.Read(in_buffer, received_byte_count, in_buffer.Length - received_byte_count);
+                        received_byte_count += read_count;
                         if (read_count == 0) {
-                            fix_attempted++;
-                            if (fix_attempted < max_retries) {
+                            failed_attempts++;
+                            if (failed_attempts < max_retries) {
                                 if (resend) {
                                     resend = false;
                                     this.Connect();
                                     network_stream.Write(out_buffer, 0, out_buffer_ptr);
                                 }
                             }
-                        } else if (expected_byte_count >= 6) {
+                        } else if (received_byte_count >= 6) {
                             if (in_buffer[5] != (command | 0x80) || (in_buffer[6] != ACK_SUCCESS)) {
                                 throw new NackResponseException(command);
                             }
                         }
                     }
 
-                    if (fix_attempted < max_retries)
+                    if (failed_attempts < max_retries)
                         success = true;
 
                 } catch (NackResponseException e) {
                     throw e;
                 } catch (Exception e) {
-                    fix_attempted++;
+                    failed_attempts++;
                 }
-            } while (!success && fix_attempted < max_retries);
+            } while (!success && failed_attempts < max_retries);
 
             while (in_buffer[5] == 0xDF) {
-                if (expected_byte_count > 25) {
-                    for (int i = 0, src = 25, max = (expected_byte_count - 25); i < max; i++, src++)
+                if (received_byte_count > 25) {
+                    for (int i = 0, src = 25, max = (received_byte_count - 25); i < max; i++, src++)
                         in_buffer[i] = in_buffer[src];
-                    expected_byte_count -= 25;
+                    received_byte_count -= 25;
                 } else {
-                    expected_byte_count = this.network_stream.Read(in_buffer, 0, in_buffer.Length);
+                    received_byte_count = this.network_stream.Read(in_buffer, 0, in_buffer.Length);
                 }
             }
 
             // The acknowledgement is checked again after the 0xDF frames are removed, because the
             // frame now at offset 0 is a different one.
-            if (expected_byte_count >= 6) {
+            if (received_byte_count >= 6) {
                 if (in_buffer[5] != (command | 0x80) || (in_buffer[6] != ACK_SUCCESS))
                     throw new NackResponseException(command);
             }
-            if (expected_byte_count != min_response_length && expected_byte_count != max_response_length)
-                throw new UnexpectedResponseLength(command, expected_byte_count, min_response_length);
+            if (received_byte_count != min_response_length && received_byte_count != max_response_length)
+                throw new UnexpectedResponseLength(command, received_byte_count, min_response_length);
 
             this.successful_transactions++;
 
-            return (uint)expected_byte_count;
+            return (uint)received_byte_count;
         }
         /// <summary>
         /// Payload variant on a caller-supplied stream. It may still call Connect, which touches

@@ -1017,14 +1017,14 @@ namespace RG.BioAcceso.Devices.ANVIZ
         #region Funciones para el manejo de arrays
 
         /// <summary>
-        /// Despite the flag name, false reads the most significant byte first. For example, 00 00
-        /// 01 AD gives 0x1AD; true reads the least significant byte first.
+        /// False reads the most significant byte first. For example, 00 00 01 AD gives 0x1AD; true
+        /// reads the least significant byte first.
         /// </summary>
-        protected static uint GetUint(byte[] buffer, int ptr, int bytes, bool big_endian)
+        protected static uint GetUint(byte[] buffer, int ptr, int bytes, bool little_endian)
         {
             uint n = 0;
 
-            if (big_endian)
+            if (little_endian)
                 for (int exp = 0; exp < bytes; exp++)
                     n |= (uint)buffer[ptr++] << (exp * 8);
             else
@@ -1044,11 +1044,11 @@ namespace RG.BioAcceso.Devices.ANVIZ
         /// Mirror of GetUint with the same flag meaning. It advances ptr by the number of bytes
         /// written.
         /// </summary>
-        protected static void WriteUint(uint number, byte[] buffer, ref int ptr, int bytes, bool big_endian)
+        protected static void WriteUint(uint number, byte[] buffer, ref int ptr, int bytes, bool little_endian)
         {
             int bt;
             int bits;
-            if (big_endian)
+            if (little_endian)
             {
                 for (bt = 0; bt < bytes; bt++)
                 {
