@@ -30,86 +30,86 @@ namespace RG.BioAcceso.AccessControl {
         /// </summary>
         [XmlElement]
         public string MondaysFrom {
-            get { return AccessTable[1, 0].ToString(); } 
-            set { AccessTable[1, 0] = new Time(value); }
+            get { return AccessTable[(int)DayOfWeek.Monday, 0].ToString(); } 
+            set { AccessTable[(int)DayOfWeek.Monday, 0] = new Time(value); }
         }
 
         [XmlElement]
         public string MondaysTo {
-            get { return AccessTable[1, 1].ToString(); } 
-            set { AccessTable[1, 1] = new Time(value); }
+            get { return AccessTable[(int)DayOfWeek.Monday, 1].ToString(); } 
+            set { AccessTable[(int)DayOfWeek.Monday, 1] = new Time(value); }
         }
 
         [XmlElement]
         public string TuesdaysFrom {
-            get { return AccessTable[2, 0].ToString(); } 
-            set { AccessTable[2, 0] = new Time(value); }
+            get { return AccessTable[(int)DayOfWeek.Tuesday, 0].ToString(); } 
+            set { AccessTable[(int)DayOfWeek.Tuesday, 0] = new Time(value); }
         }
 
         [XmlElement]
         public string TuesdaysTo {
-            get { return AccessTable[2, 1].ToString(); } 
-            set { AccessTable[2, 1] = new Time(value); }
+            get { return AccessTable[(int)DayOfWeek.Tuesday, 1].ToString(); } 
+            set { AccessTable[(int)DayOfWeek.Tuesday, 1] = new Time(value); }
         }
 
         [XmlElement]
         public string WednesdaysFrom {
-            get { return AccessTable[3, 0].ToString(); } 
-            set { AccessTable[3, 0] = new Time(value); }
+            get { return AccessTable[(int)DayOfWeek.Wednesday, 0].ToString(); } 
+            set { AccessTable[(int)DayOfWeek.Wednesday, 0] = new Time(value); }
         }
 
         [XmlElement]
         public string WednesdaysTo {
-            get { return AccessTable[3, 1].ToString(); } 
-            set { AccessTable[3, 1] = new Time(value); }
+            get { return AccessTable[(int)DayOfWeek.Wednesday, 1].ToString(); } 
+            set { AccessTable[(int)DayOfWeek.Wednesday, 1] = new Time(value); }
         }
 
         [XmlElement]
         public string ThursdaysFrom {
-            get { return AccessTable[4, 0].ToString(); } 
-            set { AccessTable[4, 0] = new Time(value); }
+            get { return AccessTable[(int)DayOfWeek.Thursday, 0].ToString(); } 
+            set { AccessTable[(int)DayOfWeek.Thursday, 0] = new Time(value); }
         }
 
         [XmlElement]
         public string ThursdaysTo {
-            get { return AccessTable[4, 1].ToString(); } 
-            set { AccessTable[4, 1] = new Time(value); }
+            get { return AccessTable[(int)DayOfWeek.Thursday, 1].ToString(); } 
+            set { AccessTable[(int)DayOfWeek.Thursday, 1] = new Time(value); }
         }
 
         [XmlElement]
         public string FridaysFrom {
-            get { return AccessTable[5, 0].ToString(); } 
-            set { AccessTable[5, 0] = new Time(value); }
+            get { return AccessTable[(int)DayOfWeek.Friday, 0].ToString(); } 
+            set { AccessTable[(int)DayOfWeek.Friday, 0] = new Time(value); }
         }
 
         [XmlElement]
         public string FridaysTo {
-            get { return AccessTable[5, 1].ToString(); } 
-            set { AccessTable[5, 1] = new Time(value); }
+            get { return AccessTable[(int)DayOfWeek.Friday, 1].ToString(); } 
+            set { AccessTable[(int)DayOfWeek.Friday, 1] = new Time(value); }
         }
 
         [XmlElement]
         public string SaturdaysFrom {
-            get { return AccessTable[6, 0].ToString(); } 
-            set { AccessTable[6, 0] = new Time(value); }
+            get { return AccessTable[(int)DayOfWeek.Saturday, 0].ToString(); } 
+            set { AccessTable[(int)DayOfWeek.Saturday, 0] = new Time(value); }
         }
 
         [XmlElement]
         public string SaturdaysTo {
-            get { return AccessTable[6, 1].ToString(); } 
-            set { AccessTable[6, 1] = new Time(value); }
+            get { return AccessTable[(int)DayOfWeek.Saturday, 1].ToString(); } 
+            set { AccessTable[(int)DayOfWeek.Saturday, 1] = new Time(value); }
         }
 
         [XmlElement]
         public string SundaysFrom {
-            get { return AccessTable[0, 0].ToString(); } 
-            set { AccessTable[0, 0] = new Time(value); }
+            get { return AccessTable[(int)DayOfWeek.Sunday, 0].ToString(); } 
+            set { AccessTable[(int)DayOfWeek.Sunday, 0] = new Time(value); }
         }
 
         [XmlElement]
         public string SundaysTo {
-            get { return AccessTable[0, 1].ToString(); } 
-            set { AccessTable[0, 1] = new Time(value); }
+            get { return AccessTable[(int)DayOfWeek.Sunday, 1].ToString(); } 
+            set { AccessTable[(int)DayOfWeek.Sunday, 1] = new Time(value); }
         }
         #endregion
 

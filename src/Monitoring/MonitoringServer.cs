@@ -150,7 +150,7 @@ namespace RG.BioAcceso.Monitoring
 												if( this.remote_client_is_tracing ) //Se ha pulsado una tecla para cerrar el modo traza
 												{
 														this.remote_client_is_tracing = false;
-														this.SendMessage("\r\nSe ha interrumpido el monitoreo del servicio\r\nbasc>");
+														this.SendMessage("\r\nSe ha interrumpido el monitoreo del servicio\r\n" + CONSOLE_PROMPT);
 												}
 												else
 												{

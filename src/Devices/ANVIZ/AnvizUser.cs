@@ -334,7 +334,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
                 // The admin flag needs both of the high bits set; 0x40 alone counts as a non-admin
                 // user.
                 is_admin = ((value & 0xC0) == 0xC0);
-                card_id_length = (CardIdTypes)((value & 0x10) == 0x10 ? 1 : 0);
+                card_id_length = (value & 0x10) == 0x10 ? CardIdTypes._32digits : CardIdTypes._24digits;
             }
         }
 
