@@ -514,9 +514,9 @@ namespace RG.BioAcceso.Daemons
                     {
                         if (access_control_backup_path != null)
                         {
-                            FileStream f1 = System.IO.File.Create(access_control_backup_path);
-                            xmlSer.Serialize(f1, new_config);
-                            f1.Close();
+                            FileStream backup_file = System.IO.File.Create(access_control_backup_path);
+                            xmlSer.Serialize(backup_file, new_config);
+                            backup_file.Close();
                         }
                     }
                     catch (Exception)

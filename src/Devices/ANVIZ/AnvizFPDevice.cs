@@ -870,7 +870,7 @@ namespace RG.BioAcceso.Devices.ANVIZ {
                     // and the value fills the low 20 bits. For example, "1234" gives 0x40 0x04
                     // 0xD2.
                     int password = int.Parse(employee.Passcode);
-                    data[6] = (byte)(((int)(employee.Passcode.Length) << 4) | (password >> 16));
+                    data[6] = (byte)((employee.Passcode.Length << 4) | (password >> 16));
                     data[7] = (byte)((password >> 8) & 0x000000FF);
                     data[8] = (byte)(password & 0x000000FF);
                 }
@@ -896,8 +896,8 @@ namespace RG.BioAcceso.Devices.ANVIZ {
                     // the field is 20 bytes.
                     string shortname = (employee.ShortName != null && employee.ShortName.Length > 10) ? employee.ShortName.Substring(0, 10) : employee.ShortName;
                     if (settings.Encoding == TADeviceSettings.EncodingTypes.UNICODE) {
-                        System.Text.Encoding.Unicode.GetBytes(shortname, 0, ((string)shortname).Length, data, ptr);
-                        int max = ptr + ((string)shortname).Length * 2;
+                        System.Text.Encoding.Unicode.GetBytes(shortname, 0, shortname.Length, data, ptr);
+                        int max = ptr + shortname.Length * 2;
                         // Encoding.Unicode writes little-endian pairs, and each pair is swapped to
                         // big-endian. The rest of the 20 bytes is set to zero.
                         for (int len = ptr + 20; ptr < len; ptr += 2) {
@@ -943,7 +943,7 @@ namespace RG.BioAcceso.Devices.ANVIZ {
                     ansi_transactions++;
 
                 if (fingerprints_to_upload > 0 && employee.Fingerprints != null && employee.Fingerprints.Length > 0) {
-                    for (uint i = 0; i < FingerprintsPerUser && i < (int)employee.Fingerprints.Length; i++) {
+                    for (uint i = 0; i < FingerprintsPerUser && i < employee.Fingerprints.Length; i++) {
                         if (employee.Fingerprints[i] == null) continue;
                         Fingerprint f = employee.Fingerprints[i];
                         this.WriteFingerprint(employee.ID, f, i);

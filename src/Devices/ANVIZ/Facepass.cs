@@ -224,7 +224,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
                 status = (StatusTypes)buffer[ptr++];
 
                 // facial enrolled
-                this.face_is_enrolled = (buffer[ptr] == 0) ? false : true;
+                this.face_is_enrolled = buffer[ptr] != 0;
                 ptr++;
 
                 picture_format = (PictureFormats)buffer[ptr++];
@@ -450,8 +450,8 @@ namespace RG.BioAcceso.Devices.ANVIZ
 
                     // This only warns. The length check below is what stops a reply too large for
                     // the buffer.
-                    if (n_read >= (int)in_buffer.Length)
-                        Console.WriteLine("ADVERTENCIA: Se recibio la maxima cantidad de bytes en el buffer de entrada ({0}).\r\nSe recomienda aumentar la capacidad del buffer de entrada", (int)in_buffer.Length);
+                    if (n_read >= in_buffer.Length)
+                        Console.WriteLine("ADVERTENCIA: Se recibio la maxima cantidad de bytes en el buffer de entrada ({0}).\r\nSe recomienda aumentar la capacidad del buffer de entrada", in_buffer.Length);
 
                     if (packet_length == -1 && n_read >= response_length)
                     {
@@ -546,7 +546,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
             if (random_sequence == null)
                 random_sequence = new byte[4];
             for (int i = 0; i < 4; i++)
-                random_sequence[i] = (byte)in_buffer[13 - i]; // al reves
+                random_sequence[i] = in_buffer[13 - i]; // al reves
         }
 
         /// <summary>
@@ -582,7 +582,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
             int k = 0;
             while (k < 4)
             {
-                out_buffer[ptr] = (byte)random_sequence[k];
+                out_buffer[ptr] = random_sequence[k];
                 k++; ptr++;
             }
 
@@ -609,8 +609,6 @@ namespace RG.BioAcceso.Devices.ANVIZ
 
             if (!ulong.TryParse(serial_number, out terminal_serial_number))
                 terminal_serial_number = 0;
-
-            return;
         }
 
         /// <summary>
@@ -912,7 +910,6 @@ namespace RG.BioAcceso.Devices.ANVIZ
         /// </summary>
         public TARecord[] GetRecords(uint userid, DateTime? start_time, DateTime? end_time)
         {
-            TARecord[] recs = null;
             int ptr = DATA_START_PTR;
 
             // user id
@@ -969,8 +966,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
                 if (this.recentmost_record == null || rec.DateTime > this.recentmost_record)
                     this.recentmost_record = rec.DateTime;
             }
-            recs = rec_list.ToArray();
-            return recs;
+            return rec_list.ToArray();
         }
 
         /// <summary>
