@@ -79,7 +79,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
         /// </summary>
         public void GetSpecialState()
         {
-            Send(47, 19, 19);
+            Send(0x2F, 19, 19);
 
             // The state is read from byte 9 of the reply; any value other than 1 counts as closed.
             bool warning = (in_buffer[9] == 1);
@@ -93,7 +93,7 @@ namespace RG.BioAcceso.Devices.ANVIZ
 
 		public bool OpenDoor()
 		{
-			Send(94, 11, 11);
+			Send(0x5E, 11, 11);
 			// Always true; the result of Send is not checked.
 			return true;
 		}

@@ -180,7 +180,7 @@ namespace RG.BioAcceso.Devices.Suprema {
                 }
             } catch (Exception x) {
                 full_backup_days_fails = full_backup_days;
-                full_backup_days = (int)(full_backup_days / 2);
+                full_backup_days = full_backup_days / 2;
                 // throw x resets the stack trace to this line.
                 throw x;
             }
