@@ -59,7 +59,7 @@ namespace RG.BioAcceso.DBInterfaces
                     cmd.Parameters.AddWithValue("@hora", e.EventTime.ToString("yyyy-MM-dd HH:mm:ss"));
                     cmd.Parameters.AddWithValue("@categoria", (int)e.EventCategory);
                     cmd.Parameters.AddWithValue("@mensaje", e.Message);
-                    int ret = cmd.ExecuteNonQuery();
+                    cmd.ExecuteNonQuery();
                 }
                 catch (MySqlException mysql_ex)
                 {
